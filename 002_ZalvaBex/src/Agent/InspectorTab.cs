@@ -1,0 +1,11 @@
+namespace ZalvaBex.Agent;
+
+/// <summary>
+/// Selects which panel the inspector view shows.
+/// </summary>
+public enum InspectorTab
+{
+    Changes,
+    Files,
+    Terminal,
+}
