@@ -189,10 +189,10 @@ public sealed partial class AgentDaemon
         await rpc.SendNotificationAsync("initialized", null).ConfigureAwait(false);
 
         var info = new InitializeResponse(
-            userAgent: Json.Str(init, "userAgent") ?? "",
-            codexHome: Json.Str(init, "codexHome") ?? "",
-            platformFamily: Json.Str(init, "platformFamily"),
-            platformOs: Json.Str(init, "platformOs"));
+            UserAgent: Json.Str(init, "userAgent") ?? "",
+            CodexHome: Json.Str(init, "codexHome") ?? "",
+            PlatformFamily: Json.Str(init, "platformFamily"),
+            PlatformOs: Json.Str(init, "platformOs"));
         lock (_gate) { _initInfo = info; }
         EventReceived?.Invoke(new AgentDaemonEvent.Started(info));
         return info;
@@ -263,12 +263,12 @@ public sealed partial class AgentDaemon
             if (Json.Arr(item, "supportedReasoningEfforts") is { } a)
                 efforts = a.Select(e => new ReasoningEffortOption(Json.Str(e, "reasoningEffort") ?? "",
                     Json.Str(e, "description"))).ToList();
-            list.Add(new AppModelInfo(id: Json.Str(item, "id") ?? model,
-                model: model, displayName: Json.Str(item, "displayName"),
-                description: Json.Str(item, "description"),
-                hidden: Json.Bool(item, "hidden"), isDefault: Json.Bool(item, "isDefault"),
-                defaultReasoningEffort: Json.Str(item, "defaultReasoningEffort"),
-                supportedReasoningEfforts: efforts));
+            list.Add(new AppModelInfo(Id: Json.Str(item, "id") ?? model,
+                Model: model, DisplayName: Json.Str(item, "displayName"),
+                Description: Json.Str(item, "description"),
+                Hidden: Json.Bool(item, "hidden"), IsDefault: Json.Bool(item, "isDefault"),
+                DefaultReasoningEffort: Json.Str(item, "defaultReasoningEffort"),
+                SupportedReasoningEfforts: efforts));
         }
         return list;
     }

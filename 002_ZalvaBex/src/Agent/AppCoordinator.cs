@@ -708,7 +708,7 @@ public sealed class AppCoordinator
         {
             try
             {
-                var created = await Daemon.StartThreadAsync(ActiveWorkspace, mode);
+                var created = await Daemon.StartThreadAsync(ActiveWorkspace, SelectedModel);
                 AddStartedThread(created);
                 // The permission mode chosen at creation is stored per thread, so later default
                 // changes do not affect this thread.
@@ -1087,7 +1087,7 @@ public sealed class AppCoordinator
     {
         // Profile, expenses and purchases are requested concurrently, using the current page
         // numbers and a page size of 20.
-        var profileTask = Billing.FetchProfileAsync(source,cancellationToken:default);
+        var profileTask = Billing.FetchProfileAsync(source,ct:default);
         var expensesTask = Billing.FetchExpensesAsync(source, ExpensesPage, 20, default);
         var purchasesTask = Billing.FetchPurchasesAsync(source, PurchasesPage, 20, default);
         AccountProfile = await profileTask;
@@ -1173,7 +1173,7 @@ public sealed class AppCoordinator
         OpenUrl(web);
     }
 
-    public string CurrentInstructionsFile => InstructionsScope == InstructionsScope.ActiveFolder
+    public string CurrentInstructionsFile => InstructionsScope == InstructionsScope.Project
         ? Path.Combine(ActiveWorkspace, "AGENTS.md")
         : Paths.GlobalAgentsMdFile;
 
@@ -1378,14 +1378,14 @@ public sealed class AppCoordinator
                         var output = Json.Str(item, "aggregatedOutput") ?? "";
                         model.Tools.Add(new ToolActivityItem(Json.Str(item, "id") ?? Guid.NewGuid().ToString("N"),
                             "command", ThreadSession.CommandText(item), ThreadSession.TruncateToolOutput(output),
-                            null, IsComplete: true, IsError: Json.Num(item, "exitCode") is not (0 or null)));
+                            null, isCompleted: true, isFailed: Json.Num(item, "exitCode") is not (0 or null)));
                         AddMedia(model, output, session.Cwd);
                         break;
                     case "fileChange":
                         var changes = Json.Arr(item, "changes") ?? [];
                         var parsed = changes.Select(CodexFileChange.FromNode).OfType<CodexFileChange>().ToList();
                         model.Tools.Add(new ToolActivityItem(Json.Str(item, "id") ?? Guid.NewGuid().ToString("N"),
-                            "fileChange", "", "", parsed, IsComplete: true, IsError: false));
+                            "fileChange", "", "", parsed, isCompleted: true, isFailed: false));
                         break;
                 }
             }

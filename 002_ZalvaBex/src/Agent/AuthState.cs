@@ -12,4 +12,5 @@ public abstract record AuthState
     public sealed record SigningIn(string         FallbackAuthorizeUrl)           : AuthState;
     public sealed record SignedIn(string           AccountName)                   : AuthState;
     public sealed record Expired(string             Reason)                       : AuthState;
+    public sealed record Failed(string              Message)                      : AuthState;
 }

@@ -20,7 +20,7 @@ public static class SyntheticThread
         // Creates nested folders as needed; no error if it already exists.
         Directory.CreateDirectory(workspace);
         var framePaths = new List<string>();
-        using (var frame = new SkiaSharp.SKBitmap(1536, 1024, opaque: false))
+        using (var frame = new SkiaSharp.SKBitmap(1536, 1024, isOpaque: false))
         using (var canvas = new SkiaSharp.SKCanvas(frame))
         {
             using var paint = new SkiaSharp.SKPaint();

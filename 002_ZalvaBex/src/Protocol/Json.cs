@@ -18,14 +18,14 @@ public static class Json
     };
 
     /// <summary>Index a dotted path like ("params", "delta") into a JsonNode, returning null if absent.</summary>
-    public static string? Str(this JsonNode? node, params string[] path)
+    public static string? Str(JsonNode? node, params string[] path)
         => Walk(node, path) is JsonValue v && v.TryGetValue<string>(out var s) ? s : null;
 
     /// <summary>
     /// Tries double first; a JSON number from parsed text converts to it, while long and int cover
     /// values built in code.
     /// </summary>
-    public static double? Num(this JsonNode? node, params string[] path)
+    public static double? Num(JsonNode? node, params string[] path)
     {
         if (Walk(node, path) is not JsonValue v) return null;
         if (v.TryGetValue<double>(out var d)) return d;
@@ -35,10 +35,10 @@ public static class Json
         return null;
     }
 
-    public static bool? Bool(this JsonNode? node, params string[] path)
+    public static bool? Bool(JsonNode? node, params string[] path)
         => Walk(node, path) is JsonValue v && v.TryGetValue<bool>(out var b) ? b : null;
 
-    public static JsonArray? Arr(this JsonNode? node, params string[] path)
+    public static JsonArray? Arr(JsonNode? node, params string[] path)
         => Walk(node, path) as JsonArray;
 
     /// <summary>

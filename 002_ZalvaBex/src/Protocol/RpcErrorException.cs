@@ -5,9 +5,9 @@ namespace ZalvaBex.Protocol;
 /// <summary>
 /// Carries the JSON-RPC error object's code, message and data.
 /// </summary>
-public sealed class RpcErrorException : Exception
+public sealed class RpcErrorException(int code, string? message, JsonNode? data) : Exception(message)
 {
-    public int Code { get; }
-    public string? RpcMessage { get; }
-    public JsonNode? ErrorData { get; }
+    public int Code { get; } = code;
+    public string? RpcMessage { get; } = message;
+    public JsonNode? ErrorData { get; } = data;
 }

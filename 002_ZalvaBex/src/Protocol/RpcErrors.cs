@@ -13,7 +13,7 @@ public sealed class TransportClosedException : Exception
 /// <summary>
 /// Records which RPC method timed out.
 /// </summary>
-public sealed class TransportTimeoutException : TimeoutException
+public sealed class TransportTimeoutException(string method) : TimeoutException($"Agent request '{method}' timed out.")
 {
-    public string Method { get; }
+    public string Method { get; } = method;
 }

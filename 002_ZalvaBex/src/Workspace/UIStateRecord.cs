@@ -7,7 +7,7 @@ public static class SupportedLocaleExtensions
 {
     public static string Code(this SupportedLocale l) => l switch
     {
-        SupportedLocale.ZhCn => "zh-CN",
+        SupportedLocale.ZhCN => "zh-CN",
         _ => "en"
     };
 }
@@ -21,7 +21,7 @@ public sealed class UIStateRecord
     /// Property initializers supply defaults for keys absent from older JSON, since the
     /// deserializer leaves unset properties as constructed.
     /// </summary>
-    public SupportedLocale Locale { get; set; } = SupportedLocale.ZhCn;
+    public SupportedLocale Locale { get; set; } = SupportedLocale.ZhCN;
     public bool SidebarCollapsed { get; set; }
     public double SidebarWidth { get; set; } = 260;
     public List<string> PinnedFolders { get; set; } = new();

@@ -193,7 +193,7 @@ public sealed class SettingsModalView
             Dorvorix.SettingsRow(env, env.T("settings_languageLabel"), env.T("settings_languageDesc"),
                 Dorvorix.Picker(env, new (SupportedLocale, string)[]
                 {
-                    (SupportedLocale.Zhcn, env.T("lang_zhCN")),
+                    (SupportedLocale.ZhCN, env.T("lang_zhCN")),
                     (SupportedLocale.En, env.T("lang_en")),
                 }, c.UiState.Locale, c.SetLocale, width: 180)),
             Dorvorix.SettingsRow(env, env.T("settings_appearanceLabel"), env.T("settings_appearanceDesc"),

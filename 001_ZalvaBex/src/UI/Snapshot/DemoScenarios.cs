@@ -21,7 +21,7 @@ public static class DemoScenarios
     /// </summary>
     public static void Apply(string scenario, AppCoordinator c, string root)
     {
-        bool zh = c.UiState.Locale == SupportedLocale.Zh;
+        bool zh = c.UiState.Locale == SupportedLocale.ZhCN;
         string T(string zhText, string enText) => zh ? zhText : enText;
 
         // Unix seconds, used to date the two thread summaries: 180 s and 3700 s before the moment

@@ -33,7 +33,7 @@ public sealed record SnapshotOptions(string Scenario, bool Dark, SupportedLocale
         // exists.
         var size = Arg("--size", "1280x800").Split('x');
         return new SnapshotOptions(args[snapshotIndex + 1], Arg("--theme", "light") ==
-            "dark", Arg("--locale", "zh-CN") == "en" ? SupportedLocale.EnUS : SupportedLocale.ZhCN,
+            "dark", Arg("--locale", "zh-CN") == "en" ? SupportedLocale.En : SupportedLocale.ZhCN,
             int.Parse(size[0], CultureInfo.InvariantCulture), int.Parse(size[1],
                 CultureInfo.InvariantCulture), Path.GetFullPath(Arg("--out", "snapshot.png")));
     }
