@@ -232,12 +232,12 @@ public sealed class AppCoordinator
 
     public async Task StartCaldanoSignInAsync()
     {
-        var binary = ResolveJzBinary();
         var env = ChildEnvironment();
         AuthState = new AuthState.SigningIn(null);
         Notify(ChangeArea.Auth);
         try
         {
+            var binary = ResolveJzBinary();
             if (Daemon.IsRunning)
             {
                 // The daemon is stopped before sign-in and started again afterwards, once the new
@@ -260,7 +260,7 @@ public sealed class AppCoordinator
             this.AuthState = new AuthState.SignedOut();
             Notify(ChangeArea.Auth);
         }
-        catch (Exception ex) when (ex is AuthException or AgentNotRunningException
+        catch (Exception ex) when (ex is AuthException or AgentNotRunningException or AgentBinaryNotFoundException
             or ZalvaBex.Protocol.RpcErrorException or ZalvaBex.Protocol.TransportTimeoutException
             or ZalvaBex.Protocol.TransportClosedException)
         {

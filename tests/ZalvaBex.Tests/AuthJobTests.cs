@@ -1,0 +1,131 @@
+using ZalvaBex.Agent;
+using ZalvaBex.Workspace;
+
+namespace ZalvaBex.Tests;
+
+/// <summary>Sign-in, sign-out and the cached session, driven through AppCoordinator as SignInView and Settings drive it.</summary>
+public class AuthJobTests
+{
+    private static readonly HttpClient Browser = new() { Timeout = TimeSpan.FromSeconds(10) };
+
+    private static AppCoordinator NewCoordinator(HomePaths? paths = null)
+    {
+        var c = TestHost.NewCoordinator(paths);
+        // Billing and the update feed point at a closed loopback port: their calls just fail.
+        c.EnvironmentOverrides["CALDANO_API_URL"] = "http://127.0.0.1:1";
+        c.EnvironmentOverrides["ZALVABEX_UPDATE_URL"] = "http://127.0.0.1:1/manifest.json";
+        return c;
+    }
+
+    /// <summary>Clicks the sign-in card, then opens the waiting card's address as a browser would.</summary>
+    private static async Task SignInAsync(AppCoordinator c)
+    {
+        var signIn = c.StartCaldanoSignInAsync();
+        var url = await WaitForAuthorizeUrl(c);
+        (await Browser.GetAsync(url)).EnsureSuccessStatusCode();
+        await signIn;
+    }
+
+    private static async Task<string> WaitForAuthorizeUrl(AppCoordinator c)
+    {
+        await TestHost.WaitUntil(() => c.AuthState is AuthState.SigningIn { FallbackAuthorizeUrl: not null });
+        return ((AuthState.SigningIn)c.AuthState).FallbackAuthorizeUrl;
+    }
+
+    [Fact]
+    public async Task FirstStartIsSignedOutWithoutDaemon()
+    {
+        var c = NewCoordinator();
+        Assert.True(c.IsBootstrappingAuth);
+
+        await c.BootstrapAsync();
+
+        Assert.IsType<AuthState.SignedOut>(c.AuthState);
+        Assert.False(c.IsBootstrappingAuth);
+        Assert.False(c.Daemon.IsRunning);
+    }
+
+    [Fact]
+    public async Task SignInThroughBrowserAddressStartsDaemonAndCatalogs()
+    {
+        var c = NewCoordinator();
+        await c.BootstrapAsync();
+
+        await SignInAsync(c);
+
+        var account = CaldanoAccountRecord.Load(c.Paths.CaldanoAccountFile);
+        Assert.Equal(new AuthState.SignedIn(account!.DisplayAccountName), c.AuthState);
+        Assert.Equal("http://127.0.0.1:1", account.ApiUrl);
+        Assert.True(c.IsDaemonRunning && c.Daemon.IsRunning);
+        Assert.NotEmpty(c.Models);
+        await c.Daemon.StopAsync();
+    }
+
+    [Fact]
+    public async Task CancelWhileWaitingReturnsToSignedOutAndSignInStillWorks()
+    {
+        var c = NewCoordinator();
+        var signIn = c.StartCaldanoSignInAsync();
+        await WaitForAuthorizeUrl(c);
+
+        c.CancelSignIn();
+        await signIn;
+
+        Assert.IsType<AuthState.SignedOut>(c.AuthState);
+        Assert.Null(c.BannerMessage);
+        await SignInAsync(c);
+        Assert.IsType<AuthState.SignedIn>(c.AuthState);
+        await c.Daemon.StopAsync();
+    }
+
+    [Fact]
+    public async Task RestartWhenSignedInShowsCachedSessionThenConfirmsIt()
+    {
+        var first = NewCoordinator();
+        await SignInAsync(first);
+        var signedIn = first.AuthState;
+        await first.Daemon.StopAsync();
+
+        var c = NewCoordinator(first.Paths);
+        Assert.Equal(signedIn, c.AuthState);
+        Assert.False(c.IsBootstrappingAuth);
+
+        await c.BootstrapAsync();
+
+        Assert.Equal(signedIn, c.AuthState);
+        Assert.True(c.Daemon.IsRunning);
+        await c.Daemon.StopAsync();
+    }
+
+    [Fact]
+    public async Task SignOutStopsDaemonClosesSettingsAndForgetsSession()
+    {
+        var c = NewCoordinator();
+        await SignInAsync(c);
+        c.OpenSettings(SettingsTab.Account);
+
+        await c.SignOutAsync();
+
+        Assert.IsType<AuthState.SignedOut>(c.AuthState);
+        Assert.False(c.Daemon.IsRunning);
+        Assert.False(c.SettingsOpen);
+        Assert.False(File.Exists(c.Paths.AuthJsonFile) || File.Exists(c.Paths.CaldanoAccountFile));
+        var next = NewCoordinator(c.Paths);
+        Assert.True(next.IsBootstrappingAuth);
+        await next.BootstrapAsync();
+        Assert.IsType<AuthState.SignedOut>(next.AuthState);
+    }
+
+    [Fact]
+    public async Task SignInWithMissingAgentBinaryFailsWithBanner()
+    {
+        var c = NewCoordinator();
+        c.EnvironmentOverrides["JZ_BINARY_PATH"] = Path.Combine(TestHost.TempDir(), "jz");
+
+        await c.StartCaldanoSignInAsync();
+
+        var failed = Assert.IsType<AuthState.Failed>(c.AuthState);
+        Assert.Contains("jz", failed.Message);
+        Assert.Equal(failed.Message, c.BannerMessage);
+    }
+}
