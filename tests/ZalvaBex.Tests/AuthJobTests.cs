@@ -8,15 +8,6 @@ public class AuthJobTests
 {
     private static readonly HttpClient Browser = new() { Timeout = TimeSpan.FromSeconds(10) };
 
-    private static AppCoordinator NewCoordinator(HomePaths? paths = null)
-    {
-        var c = TestHost.NewCoordinator(paths);
-        // Billing and the update feed point at a closed loopback port: their calls just fail.
-        c.EnvironmentOverrides["CALDANO_API_URL"] = "http://127.0.0.1:1";
-        c.EnvironmentOverrides["ZALVABEX_UPDATE_URL"] = "http://127.0.0.1:1/manifest.json";
-        return c;
-    }
-
     /// <summary>Clicks the sign-in card, then opens the waiting card's address as a browser would.</summary>
     private static async Task SignInAsync(AppCoordinator c)
     {
@@ -35,7 +26,7 @@ public class AuthJobTests
     [Fact]
     public async Task FirstStartIsSignedOutWithoutDaemon()
     {
-        var c = NewCoordinator();
+        var c = TestHost.NewCoordinator();
         Assert.True(c.IsBootstrappingAuth);
 
         await c.BootstrapAsync();
@@ -48,14 +39,14 @@ public class AuthJobTests
     [Fact]
     public async Task SignInThroughBrowserAddressStartsDaemonAndCatalogs()
     {
-        var c = NewCoordinator();
+        var c = TestHost.NewCoordinator();
         await c.BootstrapAsync();
 
         await SignInAsync(c);
 
         var account = CaldanoAccountRecord.Load(c.Paths.CaldanoAccountFile);
         Assert.Equal(new AuthState.SignedIn(account!.DisplayAccountName), c.AuthState);
-        Assert.Equal("http://127.0.0.1:1", account.ApiUrl);
+        Assert.Equal(c.EnvironmentOverrides["CALDANO_API_URL"], account.ApiUrl);
         Assert.True(c.IsDaemonRunning && c.Daemon.IsRunning);
         Assert.NotEmpty(c.Models);
         await c.Daemon.StopAsync();
@@ -64,7 +55,7 @@ public class AuthJobTests
     [Fact]
     public async Task CancelWhileWaitingReturnsToSignedOutAndSignInStillWorks()
     {
-        var c = NewCoordinator();
+        var c = TestHost.NewCoordinator();
         var signIn = c.StartCaldanoSignInAsync();
         await WaitForAuthorizeUrl(c);
 
@@ -81,12 +72,12 @@ public class AuthJobTests
     [Fact]
     public async Task RestartWhenSignedInShowsCachedSessionThenConfirmsIt()
     {
-        var first = NewCoordinator();
+        var first = TestHost.NewCoordinator();
         await SignInAsync(first);
         var signedIn = first.AuthState;
         await first.Daemon.StopAsync();
 
-        var c = NewCoordinator(first.Paths);
+        var c = TestHost.NewCoordinator(first.Paths);
         Assert.Equal(signedIn, c.AuthState);
         Assert.False(c.IsBootstrappingAuth);
 
@@ -100,7 +91,7 @@ public class AuthJobTests
     [Fact]
     public async Task SignOutStopsDaemonClosesSettingsAndForgetsSession()
     {
-        var c = NewCoordinator();
+        var c = TestHost.NewCoordinator();
         await SignInAsync(c);
         c.OpenSettings(SettingsTab.Account);
 
@@ -110,7 +101,7 @@ public class AuthJobTests
         Assert.False(c.Daemon.IsRunning);
         Assert.False(c.SettingsOpen);
         Assert.False(File.Exists(c.Paths.AuthJsonFile) || File.Exists(c.Paths.CaldanoAccountFile));
-        var next = NewCoordinator(c.Paths);
+        var next = TestHost.NewCoordinator(c.Paths);
         Assert.True(next.IsBootstrappingAuth);
         await next.BootstrapAsync();
         Assert.IsType<AuthState.SignedOut>(next.AuthState);
@@ -119,7 +110,7 @@ public class AuthJobTests
     [Fact]
     public async Task SignInWithMissingAgentBinaryFailsWithBanner()
     {
-        var c = NewCoordinator();
+        var c = TestHost.NewCoordinator();
         c.EnvironmentOverrides["JZ_BINARY_PATH"] = Path.Combine(TestHost.TempDir(), "jz");
 
         await c.StartCaldanoSignInAsync();

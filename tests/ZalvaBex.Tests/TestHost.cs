@@ -18,12 +18,17 @@ internal static class TestHost
         return dir;
     }
 
-    /// <summary>A coordinator on fresh (or the given) homes, pointed at the stand-in agent.</summary>
+    /// <summary>
+    /// A coordinator on fresh (or the given) homes, pointed at the stand-in agent; billing and the
+    /// update feed point at a closed loopback port until a test points them at the web stand-in.
+    /// </summary>
     public static AppCoordinator NewCoordinator(HomePaths? paths = null)
     {
         paths ??= new HomePaths(TempDir(), TempDir());
         var c = new AppCoordinator(paths);
         c.EnvironmentOverrides["JZ_BINARY_PATH"] = JzPath;
+        c.EnvironmentOverrides["CALDANO_API_URL"] = "http://127.0.0.1:9";
+        c.EnvironmentOverrides["ZALVABEX_UPDATE_URL"] = "http://127.0.0.1:9/manifest.json";
         return c;
     }
 
