@@ -25,7 +25,13 @@ internal static class TestHost
     public static AppCoordinator NewCoordinator(HomePaths? paths = null)
     {
         paths ??= new HomePaths(TempDir(), TempDir());
-        var c = new AppCoordinator(paths);
+        // Built without the test runner's synchronization context, so posted updates run inline and
+        // in order, as the coordinator documents for a context-free host.
+        var runnerContext = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(null);
+        AppCoordinator c;
+        try { c = new AppCoordinator(paths); }
+        finally { SynchronizationContext.SetSynchronizationContext(runnerContext); }
         c.EnvironmentOverrides["JZ_BINARY_PATH"] = JzPath;
         c.EnvironmentOverrides["CALDANO_API_URL"] = "http://127.0.0.1:9";
         c.EnvironmentOverrides["ZALVABEX_UPDATE_URL"] = "http://127.0.0.1:9/manifest.json";

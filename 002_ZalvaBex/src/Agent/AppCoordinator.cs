@@ -703,7 +703,7 @@ public sealed class AppCoordinator
         // draft is kept.
         if (!IsDaemonRunning || AuthState is not AuthState.SignedIn) return;
 
-        var mode = ResolvedPermissionMode(ActiveThreadId);
+        var mode = ActiveThreadId is null ? PermissionMode : ResolvedPermissionMode(ActiveThreadId);
         if (ActiveThreadId is null)
         {
             try
@@ -1783,13 +1783,13 @@ public sealed class AppCoordinator
         if (i < 0) { items.Add(full); i = items.Count - 1; }
         MediaViewerItems = items;
         MediaViewerIndex = i;
-        Notify(ChangeArea.Settings);
+        Notify(ChangeArea.MediaViewer);
     }
 
     public void CloseMediaViewer()
     {
         MediaViewerIndex = -1;
-        Notify(ChangeArea.Settings);
+        Notify(ChangeArea.MediaViewer);
     }
 
     public void StepMediaViewer(int delta)
@@ -1800,14 +1800,14 @@ public sealed class AppCoordinator
         var next = Math.Clamp(MediaViewerIndex + delta, 0, MediaViewerItems.Count - 1);
         if (next == MediaViewerIndex) return;
         MediaViewerIndex = next;
-        Notify(ChangeArea.Settings);
+        Notify(ChangeArea.MediaViewer);
     }
 
     public void ShowMediaViewerItem(int index)
     {
         if (index < 0 || index >= MediaViewerItems.Count) return;
         MediaViewerIndex = index;
-        Notify(ChangeArea.Settings);
+        Notify(ChangeArea.MediaViewer);
     }
 
     public void SeedBilling(AccountProfileInfo? profile, PaginatedList<ExpenseRecordItem>? expenses,

@@ -9,7 +9,7 @@ public abstract record AuthState
     /// <summary>
     /// Holds an authorize address that can be opened by hand if sign-in does not finish.
     /// </summary>
-    public sealed record SigningIn(string         FallbackAuthorizeUrl)           : AuthState;
+    public sealed record SigningIn(string?        FallbackAuthorizeUrl)           : AuthState;
     public sealed record SignedIn(string           AccountName)                   : AuthState;
     public sealed record Expired(string             Reason)                       : AuthState;
     public sealed record Failed(string              Message)                      : AuthState;

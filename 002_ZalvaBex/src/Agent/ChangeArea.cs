@@ -17,5 +17,6 @@ public enum ChangeArea
     Appearance = 1 << 6,
     Banner = 1 << 7,
     Daemon = 1 << 8,
-    All = Auth | Threads | Session | Composer | Inspector | Settings | Appearance | Banner | Daemon,
+    MediaViewer = 1 << 9,
+    All = Auth | Threads | Session | Composer | Inspector | Settings | Appearance | Banner | Daemon | MediaViewer,
 }
