@@ -30,7 +30,7 @@ public sealed partial class App : Microsoft.UI.Xaml.Application,
         UnhandledException += (_, e) =>
         {
             e.Handled = true;
-            _window?.Context.C.ShowBanner(e.Message, Agent.BannerTone.Error);
+            _window?.Context.C.ShowBanner(e.Message, Agent.BannerTone.Danger);
         };
     }
 
@@ -56,7 +56,7 @@ public sealed partial class App : Microsoft.UI.Xaml.Application,
             _window?.DispatcherQueue.TryEnqueue(() =>
             {
                 coordinator.SystemIsDark = dark;
-                coordinator.Notify(ChangeArea.Theme);
+                coordinator.Notify(ChangeArea.Appearance);
             });
         };
         _window = new MainWindow(coordinator);
@@ -133,4 +133,14 @@ public sealed partial class App : Microsoft.UI.Xaml.Application,
         }
     }
 
+    private Microsoft.UI.Xaml.XamlTypeInfo.XamlControlsXamlMetaDataProvider? _controlsProvider;
+    private Microsoft.UI.Xaml.XamlTypeInfo.XamlControlsXamlMetaDataProvider ControlsProvider => _controlsProvider ??= new();
+
+    /// <summary>Loads the WinUI control resources, as App.xaml would.</summary>
+    private void InitializeComponent() =>
+        Resources.MergedDictionaries.Add(new Microsoft.UI.Xaml.Controls.XamlControlsResources());
+
+    public IXamlType GetXamlType(Type type) => ControlsProvider.GetXamlType(type);
+    public IXamlType GetXamlType(string fullName) => ControlsProvider.GetXamlType(fullName);
+    public XmlnsDefinition[] GetXmlnsDefinitions() => ControlsProvider.GetXmlnsDefinitions();
 }

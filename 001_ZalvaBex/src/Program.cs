@@ -1,9 +1,11 @@
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Threading;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.Windows.AppLifecycle;
+using Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS;
 using ZalvaBex.UI.Snapshot;
 
 namespace ZalvaBex;
@@ -18,6 +20,7 @@ public static class Program
     [STAThread]
     public static int Main(string[] args)
     {
+        Marshal.ThrowExceptionForHR(NativeMethods.WindowsAppRuntime_EnsureIsLoaded());
         WinRT.ComWrappersSupport.InitializeComWrappers();
         var snapshot = SnapshotOptions.TryParse(args);
         var debugLog = Environment.GetEnvironmentVariable("ZALVABEX_DEBUG_LOG");

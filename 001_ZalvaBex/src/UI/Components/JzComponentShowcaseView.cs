@@ -38,10 +38,10 @@ public static class JzComponentShowcaseView
             Dorvorix.Button(env, env.T("composer_send"), null, JzButtonVariant.Primary, Noop, fullWidth: true));
 
         var states = Ui.H(t.Spacing.Md,
-            Dorvorix.RowStateIndicator(env, SessionRunState.Diffing),
+            Dorvorix.RowStateIndicator(env, SessionRunState.Running),
             Dorvorix.RowStateIndicator(env, SessionRunState.Completed),
-            Dorvorix.RowStateIndicator(env, SessionRunState.NeedsYou),
-            Dorvorix.Chip(env, env.T("welcome_generalWorkspace"), "\uE8F1", Noop, selected: true),
+            Dorvorix.RowStateIndicator(env, SessionRunState.Waiting),
+            Dorvorix.Chip(env, env.T("welcome_generalWorkspace"), "\uE8F1", Noop, outlined: true),
             Dorvorix.Chip(env, env.T("welcome_continueLast"), "\uE72C", Noop));
 
         // The sample timestamps are taken from the current clock once, at build time: now - 180 is
@@ -50,11 +50,11 @@ public static class JzComponentShowcaseView
         var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         var sidebar = Ui.Box(Ui.V(t.Spacing.Xxs,
             Dorvorix.SidebarRow(env, env.T("sidebar_newThread"), "\uE70F", true, Noop),
-            Dorvorix.SidebarRow(env, "Refactor tokens", null, false, Noop, SessionRunState.Diffing, env.Loc.RelativeTime(now - 180), Noop, Noop),
+            Dorvorix.SidebarRow(env, "Refactor tokens", null, false, Noop, SessionRunState.Running, env.Loc.RelativeTime(now - 180), Noop, Noop),
             Dorvorix.SidebarRow(env, "Generate poster", null, false, Noop, SessionRunState.Completed, env.Loc.RelativeTime(now - 3700), Noop, Noop),
             Dorvorix.SidebarRow(env, env.T("sidebar_addFolder"), "\uE710", false, Noop)),
             t.BgSidebar, t.Radii.Xl, Ui.Pad(t.Spacing.Md),
-            t.BorderSidebar, l: 1);
+            t.BorderSidebar, strokeThickness: 1);
         // A fixed width is needed here because the Auto column in SideBySide would otherwise size
         // the sidebar to its own content.
         sidebar.Width = t.Layout.SidebarDefaultWidth;
@@ -65,7 +65,7 @@ public static class JzComponentShowcaseView
         // only one parent in the tree.
         emptyCard.Update("", ComposerPermissionMode.Ask, false, null);
         var dangerousCard = new JzComposerCard(env);
-        dangerousCard.Update("rm -rf build", ComposerPermissionMode.DangerFullAccess, true, null);
+        dangerousCard.Update("rm -rf build", ComposerPermissionMode.FullAccess, true, null);
 
         var tool = new ToolActivityItem("t1", "command",
             "powershell.exe -NoProfile -Command \"dotnet test\"",
@@ -79,8 +79,8 @@ public static class JzComponentShowcaseView
             SideBySide(t, sidebar, Ui.V(t.Spacing.Md,
                 Dorvorix.Selector<int>(env, [(0, env.T("inspector_tabChanges")), (1, env.T("inspector_tabFiles")), (2, env.T("inspector_tabTerminal"))], 0, _ => { }),
                 Dorvorix.Banner(env, env.T("auth_expiredBanner"), BannerTone.Warning),
-                Dorvorix.Banner(env, env.T("error_billingUnreachable"), BannerTone.Error),
-                Dorvorix.Banner(env, env.T("inspector_emptyChanges"), BannerTone.Info))),
+                Dorvorix.Banner(env, env.T("error_billingUnreachable"), BannerTone.Danger),
+                Dorvorix.Banner(env, env.T("inspector_emptyChanges"), BannerTone.Neutral))),
             emptyCard.Root, dangerousCard.Root);
 
         // Right column: conversation turn, tool card, approval card and settings group.

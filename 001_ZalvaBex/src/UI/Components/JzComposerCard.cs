@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using ZalvaBex.Agent;
-using ZalvaBex.Controls;
 using ZalvaBex.Protocol;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -155,7 +154,7 @@ public sealed class JzComposerCard
         // The handler closes over permChip, so it is declared first and assigned here; it is
         // non-null by the time a click can happen.
         permChip = Dorvorix.Chip(env, env.T(_mode.ShortKey()), _mode.IsHighRisk() ? "\uE7BA" : "\uEA18",
-            () => PermissionMenu().ShowAt(permChip!), selected: true, tooltip: env.T(LongKey(_mode)));
+            () => PermissionMenu().ShowAt(permChip!), outlined: true, tooltip: env.T(LongKey(_mode)));
         // The permission chip shows the short label and carries the long label as its tooltip.
         var row = Ui.Row(d.Spacing.Xs,
             [Dorvorix.Button(env, null, "\uE710", JzButtonVariant.CircleIcon, () => AttachRequested?.Invoke(), env.T("composer_attach")),
@@ -211,7 +210,7 @@ public sealed class JzComposerCard
         // itself.
         FrameworkElement? chip = null;
         chip = Dorvorix.Chip(env, label, null, () => ModelMenu(m, active, efforts).ShowAt(chip!),
-            selected: true, tooltip: env.T("composer_modelSection"));
+            outlined: true, tooltip: env.T("composer_modelSection"));
         return chip;
     }
 

@@ -57,7 +57,7 @@ public static partial class JzConversation
 
     /// <summary>Inline media card width floor for small images and videos.</summary>
     public const double InlineCardMinWidth = 180;
-    public static FrameworkElement ToolCard(JzEnv env, ToolActivityItem item, bool initiallyExpanded, Action<string>? onSelectFile)
+    public static FrameworkElement ToolCard(JzEnv env, ToolActivityItem item, bool initiallyExpanded, Action<string>? onSelectFile = null)
     {
         var t = env.Theme;
         bool expanded = initiallyExpanded;
@@ -577,7 +577,7 @@ public static partial class JzConversation
     /// markdown, and a footer with copy/rewind affordances on hover.
     /// </summary>
     public static FrameworkElement TurnView(JzEnv env, ConversationTurnModel turn, string timeLabel,
-        Action? onRewind, Action<string>? onOpenLink, Action? onRetry = null, Action<string>? onOpenMedia = null,
+        Action? onRewind, Action<string>? onOpenLink = null, Action? onRetry = null, Action<string>? onOpenMedia = null,
         IEnumerable<FrameworkElement>? media = null, TurnLiveParts? live = null)
     {
         var t = env.Theme;
@@ -721,7 +721,7 @@ public static partial class JzConversation
     /// optional Retry button. `message` should already be passed through
     /// `ThreadSession.ReadableErrorMessage` by the caller — this just renders it.
     /// </summary>
-    public static FrameworkElement ErrorCard(JzEnv env, string message, Action? onRetry)
+    public static FrameworkElement ErrorCard(JzEnv env, string message, Action? onRetry = null)
     {
         var t = env.Theme;
         var label = Ui.Text(message, t.Type.Ui, t.StatusDanger, 0);
@@ -780,8 +780,8 @@ public static partial class JzConversation
             var dims = MediaImageCache.PixelSize(mediaPath);
             // The size scales to fit within 520×380. When the pixel size is unknown, the video
             // uses the full max width and the theme video height.
-            double w = dims is { } d ? ZalvaBex.Workspace.ImageHeader.Fit(d, InlineImageMaxWidth, InlineImageMaxHeight).W : InlineImageMaxWidth;
-            double h = dims is { } d2 ? ZalvaBex.Workspace.ImageHeader.Fit(d2, InlineImageMaxWidth, InlineImageMaxHeight).H : t.Layout.MediaVideoHeight;
+            double w = dims is { } d ? ZalvaBex.Workspace.ImageHeader.Fit(d, InlineImageMaxWidth, InlineImageMaxHeight).Width : InlineImageMaxWidth;
+            double h = dims is { } d2 ? ZalvaBex.Workspace.ImageHeader.Fit(d2, InlineImageMaxWidth, InlineImageMaxHeight).Height : t.Layout.MediaVideoHeight;
             if (dims is { } d3) badge.Text = MediaDimensions(env, d3.W, d3.H);
             // Cards are at least 180 wide. A narrower preview gets a subtle fill so the gap beside
             // it is not blank.
@@ -797,10 +797,10 @@ public static partial class JzConversation
         else
         {
             var dims = MediaImageCache.PixelSize(mediaPath);
-            double width = dims is { } d ? ZalvaBex.Workspace.ImageHeader.Fit(d, InlineImageMaxWidth, InlineImageMaxHeight).W : InlineImageMaxWidth;
+            double width = dims is { } d ? ZalvaBex.Workspace.ImageHeader.Fit(d, InlineImageMaxWidth, InlineImageMaxHeight).Width : InlineImageMaxWidth;
             // When the image size is unknown, it falls back to 520×285 and uses Uniform so the
             // image is not cropped.
-            double height = dims is { } d2 ? ZalvaBex.Workspace.ImageHeader.Fit(d2, InlineImageMaxWidth, InlineImageMaxHeight).H : 285;
+            double height = dims is { } d2 ? ZalvaBex.Workspace.ImageHeader.Fit(d2, InlineImageMaxWidth, InlineImageMaxHeight).Height : 285;
             if (dims is { } d3) badge.Text = MediaDimensions(env, d3.W, d3.H);
             cardWidth = Math.Max(InlineCardMinWidth, width);
             var image = new Image

@@ -15,7 +15,7 @@ public sealed class Pressable : Grid
 {
     private bool _hovered;
 
-    public Pressable(UIElement content, Action onClick, Action<Pressable, bool>? onHover = null, bool enabled = true)
+    public Pressable(UIElement content, Action? onClick, Action<Pressable, bool>? onHover = null, bool enabled = true)
     {
         Children.Add(content);
         // The transparent brush keeps the whole rectangle hittable; a null background would stop

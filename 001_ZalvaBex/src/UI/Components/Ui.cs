@@ -25,9 +25,9 @@ public static class Ui
     /// TextBlock is born with its size, weight, and family from the token
     /// table, plus wrapping/trimming policy and tabular figures on numeric fonts.</summary>
     public static TextBlock Text(string text, JzFont font, Brush fg, int maxLines = 1,
-        TextAlignment align = TextAlignment.Left)
+        TextAlignment align = TextAlignment.Left, int charSpacing = 0)
     {
-        var t = new TextBlock { Text = text, Foreground = fg, TextAlignment = align, IsTextSelectionEnabled = false };
+        var t = new TextBlock { Text = text, Foreground = fg, TextAlignment = align, IsTextSelectionEnabled = false, CharacterSpacing = charSpacing };
         ApplyFont(t, font);
         // A maxLines of 0 or less is the uncapped case. 1 gives a single non-wrapping line with an
         // ellipsis, and more gives wrapped lines with the ellipsis on the last one.
@@ -107,7 +107,7 @@ public static class Ui
     /// single‑line ATOMS — values, descriptions, buttons; multi‑line content is its own
     /// surface and doesn't belong in a row.</summary>
     public static Grid Row(double spacing,
-        IEnumerable<UIElement?> leading, UIElement fill, IEnumerable<UIElement?> trailing)
+        IEnumerable<UIElement?> leading, UIElement fill, params IEnumerable<UIElement?> trailing)
     {
         var g = new Grid { ColumnSpacing = spacing };
         int col = 0;
@@ -147,6 +147,10 @@ public static class Ui
         return g;
     }
 
+    /// <summary>The same row with a single (or no) leading element.</summary>
+    public static Grid Row(double spacing, UIElement? leading, UIElement fill, params IEnumerable<UIElement?> trailing)
+        => Row(spacing, [leading], fill, trailing);
+
     /// <summary>Slots stretch to their row's full height by default, which sizes a
     /// leading badge tall and shifts trailing text off the middle line. Center is the
     /// only sane default for a single‑line row atom.</summary>
@@ -171,7 +175,7 @@ public static class Ui
     /// <summary>Rounded rect; a radius of 999 or more asks for a pill, whose radius
     /// then follows the live size.</summary>
     public static Border Box(UIElement? child, Brush bg, double radius, Thickness padding,
-        Brush? border = null, double borderWidth = 1)
+        Brush? stroke = null, double strokeThickness = 1)
     {
         var box = new Border
         {
@@ -179,8 +183,8 @@ public static class Ui
             Background = bg,
             CornerRadius = new CornerRadius(radius),
             Padding = padding,
-            BorderBrush = border,
-            BorderThickness = border == null ? new Thickness(0) : new Thickness(borderWidth),
+            BorderBrush = stroke,
+            BorderThickness = stroke == null ? new Thickness(0) : new Thickness(strokeThickness),
         };
         // A radius of 999 or more switches to the live pill radius instead of a fixed one.
         return radius >= 999 ? Pill(box) : box;
@@ -371,7 +375,7 @@ public static class Ui
     /// no dimensions gets no frame.</summary>
     static async Task<ImageSource?> FramePosterAsync(string path, uint size)
     {
-        (int W, int H)? dims = Workspace.VideoHeader.TryReadSize(path);
+        (int W, int H)? dims = ZalvaBex.Workspace.VideoHeader.TryReadSize(path);
         // Without header dimensions there is no way to size the frame, so the shell thumbnail is
         // used instead.
         if (dims is null) return null;
@@ -442,8 +446,8 @@ public static class Ui
         byte[]? png = null;
         // The transcoder is asked for PNG bytes only for paths it says it handles. The transcode
         // runs off the UI thread. A null result falls back to the file itself as the bitmap.
-        if (Workspace.WebpTranscoder.Handles(path))
-            png = await Task.Run(() => Workspace.WebpTranscoder.ToPng(path, 0));
+        if (ZalvaBex.Workspace.WebpTranscoder.Handles(path))
+            png = await Task.Run(() => ZalvaBex.Workspace.WebpTranscoder.ToPng(path, 0));
         if (png is not null)
         {
             var memory = new Windows.Storage.Streams.InMemoryRandomAccessStream();

@@ -17,7 +17,7 @@ namespace ZalvaBex.UI.Components;
 /// The styled component library. Every builder takes the <see cref="JzEnv"/> (theme + localisation),
 /// so visuals never re-fetch tokens and stay coherent.
 /// </summary>
-public static class UiKit
+public static class Dorvorix
 {
     private static SvgImageSource? _logo;
 
@@ -40,7 +40,7 @@ public static class UiKit
     }
 
     /// <summary>The button primitive: variant-driven visuals and a hover state via <see cref="Pressable"/>.</summary>
-    public static FrameworkElement Button(JzEnv env, string? label, string? glyph, JzButtonVariant variant, Action onClick, string? tooltip = null, bool disabled = false)
+    public static FrameworkElement Button(JzEnv env, string? label, string? glyph, JzButtonVariant variant, Action onClick, string? tooltip = null, bool disabled = false, bool fullWidth = false)
     {
         var Theme = env.Theme;
         bool iconOnly = variant is JzButtonVariant.Icon or JzButtonVariant.CircleIcon or JzButtonVariant.CirclePrimary;
@@ -103,7 +103,7 @@ public static class UiKit
 
         // A disabled button gets no click action and disabled actions, while the visuals still
         // come from ApplyVisuals.
-        var pressable = new Pressable(box, disabled ? null : onClick, ApplyVisuals, enabledActions: !disabled) { VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Left };
+        var pressable = new Pressable(box, disabled ? null : onClick, ApplyVisuals, enabled: !disabled) { VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = fullWidth ? HorizontalAlignment.Stretch : HorizontalAlignment.Left };
         // The tooltip falls back to the label. An icon-only button with neither gets a null
         // tooltip.
         Ui.Tooltip(pressable, tooltip ?? label);
@@ -113,8 +113,8 @@ public static class UiKit
     /// <summary>Maps a session run state to its status-dot brush (a `live` turn overrides to LIVE).</summary>
     public static Brush StatusDotBrush(JzTheme t, SessionRunState state, bool live) => state switch
     {
-        SessionRunState.Bootstrapping or SessionRunState.Idle => t.StatusWarningDot,
-        SessionRunState.Error => t.StatusDangerDot,
+        SessionRunState.Pending or SessionRunState.Idle => t.StatusWarningDot,
+        SessionRunState.Failed => t.StatusDangerDot,
         SessionRunState.Running => live ? t.StatusLive : t.FgPrimary,
         _ => live ? t.StatusLive : t.FgSubtle
     };
@@ -124,8 +124,8 @@ public static class UiKit
 
     /// <summary>True for the run states that warrant a persistent per-row marker.</summary>
     public static bool IsActiveState(SessionRunState state) => state
-        is SessionRunState.Running or SessionRunState.Bootstrapping or SessionRunState.Idle
-        or SessionRunState.Error;
+        is SessionRunState.Running or SessionRunState.Pending or SessionRunState.Idle
+        or SessionRunState.Failed;
 
     /// <summary>
     /// The long-lived per-row run-state marker: chase dots while running or bootstrapping, a pinging
@@ -137,9 +137,9 @@ public static class UiKit
         var theme = env.Theme;
         FrameworkElement? content = state switch
         {
-            SessionRunState.Running or SessionRunState.Bootstrapping => ChaseDots(theme, 18),
+            SessionRunState.Running or SessionRunState.Pending => ChaseDots(theme, 18),
             SessionRunState.Idle => Beacon(theme, 18),
-            SessionRunState.Error => Ui.Icon("\uEA39", theme.Type.IconSmall, theme.StatusDangerDot),
+            SessionRunState.Failed => Ui.Icon("\uEA39", theme.Type.IconSmall, theme.StatusDangerDot),
             _ => null
         };
         if (content is null) return null;
@@ -259,9 +259,9 @@ public static class UiKit
         if (actions is not null) tail.Children.Add(actions);
         // Leading glyph slot: fgMuted for unselected rows, fgPrimary for the selected row. The state marker sits beside the trailing slot.
         var row = Ui.Row(t.Spacing.MdPlus,
-            new ChildSlot<UIElement>(glyph is null ? null : Ui.Icon(glyph, t.Type.Icon, selected ? t.FgPrimary : t.FgMuted, 16)),
+            glyph is null ? null : Ui.Icon(glyph, t.Type.Icon, selected ? t.FgPrimary : t.FgMuted, 16),
             label,
-            new ChildList<UIElement>(new UIElement?[] { beacon, tail }));
+            beacon, tail);
         row.VerticalAlignment = VerticalAlignment.Center;
         var box = new Border
         {
@@ -381,9 +381,9 @@ public static class UiKit
     }
 
     /// <summary>The native picker-menu ComboBox: one list row per option, the selected one preselected.</summary>
-    public static ComboBox Picker<T>(JzEnv env, IReadOnlyList<(T value, string label)> options, T selected, Action<T> onSelect, double minWidth = 180)
+    public static ComboBox Picker<T>(JzEnv env, IReadOnlyList<(T value, string label)> options, T selected, Action<T> onSelect, double width = 180)
     {
-        ComboBox box = new() { MinWidth = minWidth, VerticalAlignment = VerticalAlignment.Center };
+        ComboBox box = new() { MinWidth = width, VerticalAlignment = VerticalAlignment.Center };
         // Stays -1 when no option equals selected, so the box opens with nothing chosen. If
         // several options match, the last one wins.
         int index = -1;
@@ -453,7 +453,7 @@ public static class UiKit
             if (row is null) continue; // dropped rows leave no hairline
             // A rule goes in only before a row that follows an earlier kept row. Rows (a, null, b)
             // give a, rule, b; all-null rows give an empty card.
-            if (!first) list.Children.Add(Ui.Rule(t, t.BorderSubtle, padded: false));
+            if (!first) list.Children.Add(Ui.Rule(t, t.BorderSubtle));
             list.Children.Add(row);
             first = false;
         }
@@ -471,7 +471,7 @@ public static class UiKit
         var t = env.Theme;
         var leading = Ui.V(t.Spacing.Xxs, Ui.Text(label, t.Type.Ui, t.FgPrimary), desc is null ? null : Ui.Text(desc, t.Type.Caption, t.FgMuted, 0));
         leading.VerticalAlignment = VerticalAlignment.Center;
-        var row = Ui.Row(t.Spacing.Lg, Array.Empty<UIElement>(), leading, new ChildSlot<UIElement>(trailing));
+        var row = Ui.Row(t.Spacing.Lg, Array.Empty<UIElement>(), leading, trailing);
         // MinHeight is the sidebar row height plus Lg, so one-line rows match the height of rows
         // with a description.
         return new Border { Child = row, Padding = Ui.Pad(t.Spacing.Xl, t.Spacing.Lg), MinHeight = t.Layout.SidebarRowHeight + t.Spacing.Lg };
@@ -488,13 +488,13 @@ public static class UiKit
         var (glyph, bg, fg) = tone switch
         {
             BannerTone.Warning => ("\uE7BA", t.StatusWarningSubtle, t.StatusWarning),
-            BannerTone.Error => ("\uEA39", t.StatusDangerSubtle, t.StatusDanger),
+            BannerTone.Danger => ("\uEA39", t.StatusDangerSubtle, t.StatusDanger),
             _ => ("\uE946", t.BgSurface, t.FgPrimary)
         };
         var copy = Ui.Text(message, t.Type.Ui, fg, 0);
         copy.VerticalAlignment = VerticalAlignment.Center;
-        var row = Ui.Row(t.Spacing.MdPlus, new ChildSlot<UIElement>(Ui.Icon(glyph, t.Type.Icon, fg)), copy,
-            new ChildSlot<UIElement>(actionLabel is not null && onAction is not null ? Button(env, actionLabel, null, JzButtonVariant.Secondary, onAction) : null));
+        var row = Ui.Row(t.Spacing.MdPlus, Ui.Icon(glyph, t.Type.Icon, fg), copy,
+            actionLabel is not null && onAction is not null ? Button(env, actionLabel, null, JzButtonVariant.Secondary, onAction) : null);
         return Ui.Box(row, bg, t.Radii.Lg, Ui.Pad(t.Spacing.Lg, t.Spacing.MdPlus));
     }
 
@@ -522,7 +522,7 @@ public static class UiKit
     }
 
     /// <summary>An indeterminate ring tinted fgMuted.</summary>
-    public static FrameworkElement Spinner(JzEnv env, double size)
+    public static FrameworkElement Spinner(JzEnv env, double size = 14)
     {
         // The ring is active from creation. Callers hide it by removing it.
         ProgressRing ring = new() { IsActive = true, Width = size, Height = size };

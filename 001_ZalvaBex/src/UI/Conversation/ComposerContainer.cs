@@ -106,14 +106,14 @@ public sealed class ComposerContainer
         {
             // Copied into a local so the detach lambda removes this skill by name.
             var name = skill.Name;
-            _pills.Children.Add(Dorvorix.Chip(env, $"/{skill.Name}  ×", "\uE734", () => c.DetachSkill(name), filled: true));
+            _pills.Children.Add(Dorvorix.Chip(env, $"/{skill.Name}  ×", "\uE734", () => c.DetachSkill(name), outlined: true));
         }
 
         foreach (var path in c.AttachedFiles)
         {
             var captured = path;
             var isImage = PathOpener.InlineImageExtensions.Contains(PathOpener.Ext(path));
-            _pills.Children.Add(Dorvorix.Chip(env, $"{Path.GetFileName(path)}  ×", isImage ? "\uEB9F" : "\uE8A5", () => c.DetachFile(captured), filled: true, tooltip: path));
+            _pills.Children.Add(Dorvorix.Chip(env, $"{Path.GetFileName(path)}  ×", isImage ? "\uEB9F" : "\uE8A5", () => c.DetachFile(captured), outlined: true, tooltip: path));
         }
 
         // The pill strip is collapsed when empty so it takes no space above the card.
@@ -131,12 +131,12 @@ public sealed class ComposerContainer
         {
             switch (trigger.Kind)
             {
-                case ComposerTriggerKind.SlashCommand:
+                case ComposerTriggerKind.Slash:
                     _completionHost.Child = SlashCard(trigger);
                     return;
                 // File mentions are offered only in a project folder; in the general workspace "@"
                 // falls through and shows no card.
-                case ComposerTriggerKind.SkillOrFile when !c.IsUsingGeneralWorkspace:
+                case ComposerTriggerKind.Mention when !c.IsUsingGeneralWorkspace:
                     _completionHost.Child = MentionCard(trigger);
                     // The card is drawn at once from the current matches, and a new search starts
                     // only when the query text changes.
@@ -232,7 +232,7 @@ public sealed class ComposerContainer
 
         // The draft is parsed again because it may have changed while the search ran; the card is
         // redrawn only if it still ends in a mention.
-        if (AppCoordinator.ParseTrailingComposerTrigger(_ctx.C.DraftText) is { Kind: ComposerTriggerKind.SkillOrFile } trigger)
+        if (AppCoordinator.ParseTrailingComposerTrigger(_ctx.C.DraftText) is { Kind: ComposerTriggerKind.Mention } trigger)
             _completionHost.Child = MentionCard(trigger);
     }
 

@@ -115,7 +115,7 @@ public sealed class ConversationStageView
         // The header is rebuilt only when a relevant area changed and its key differs, or when
         // switching between welcome and conversation. A rebuild replaces the drag region and its
         // buttons, so unneeded rebuilds are avoided.
-        if (((area & (ChangeArea.Header | ChangeArea.Session | ChangeArea.CoreState)) != 0 && HeaderKey(session) != _headerKey)
+        if (((area & (ChangeArea.Appearance | ChangeArea.Session | ChangeArea.Daemon)) != 0 && HeaderKey(session) != _headerKey)
             || _renderedWelcome != showWelcome)
         {
             using (RenderProbe.Time("stage.header")) RenderHeader(session);
@@ -124,7 +124,7 @@ public sealed class ConversationStageView
 
         if (showWelcome)
         {
-            if (_renderedWelcome != true || (area & (ChangeArea.Session | ChangeArea.Workspace | ChangeArea.Sessions)) != 0)
+            if (_renderedWelcome != true || (area & (ChangeArea.Session | ChangeArea.Threads)) != 0)
             {
                 // Detach the composer from whatever non-welcome layout it was in, then mount it
                 // inside the hero.
@@ -234,7 +234,7 @@ public sealed class ConversationStageView
         if (session is not null)
         {
             actions.Add(Dorvorix.Button(env, null, "\uE946", JzButtonVariant.Icon,
-                () => { c.HeaderDetailsExpanded = !c.HeaderDetailsExpanded; c.Notify(ChangeArea.Chrome); }, env.T("header_details")));
+                () => { c.HeaderDetailsExpanded = !c.HeaderDetailsExpanded; c.Notify(ChangeArea.Session); }, env.T("header_details")));
         }
         actions.Add(Dorvorix.Button(env, null, "\uE90D", JzButtonVariant.Icon,
             () => _ctx.Run(c.ToggleInspectorAsync), env.T("header_toggleInspector")));
@@ -288,7 +288,7 @@ public sealed class ConversationStageView
 
         var text = Ui.Text(title, t.Type.NavActive, t.FgPrimary, maxLines: 1);
         text.MaxWidth = 360;
-        return new Pressable(text, () => { _editingTitle = true; RenderHeader(session); }, hoverEnabled: true);
+        return new Pressable(text, () => { _editingTitle = true; RenderHeader(session); });
     }
 
     private FrameworkElement UpdatePill()
@@ -307,7 +307,7 @@ public sealed class ConversationStageView
             VerticalAlignment = VerticalAlignment.Center,
         };
         Ui.Pill(box);
-        var pill = new Pressable(box, c.RequestRestartToUpdate, (_, h) => box.Background = h ? t.StatusUpdateHoverBg : t.StatusUpdateBg, hoverEnabled: true)
+        var pill = new Pressable(box, c.RequestRestartToUpdate, (_, h) => box.Background = h ? t.StatusUpdateHoverBg : t.StatusUpdateBg)
         {
             VerticalAlignment = VerticalAlignment.Center,
         };
@@ -477,10 +477,10 @@ public sealed class ConversationStageView
                             () => _ctx.Run(() => Ui.CopyImageToClipboardAsync(path))))).ToList();
                     var element = ZalvaBex.UI.Components.JzConversation.TurnView(env, captured, captured.Timestamp.ToLocalTime().ToString("HH:mm", CultureInfo.InvariantCulture),
                         onRewind: session.TurnIds.Contains(captured.TurnId) ? () => _ctx.Run(() => ConfirmRewindAsync(captured.TurnId)) : null,
-                        onLink: c.HandleChatFileLink,
+                        onOpenLink: c.HandleChatFileLink,
                         onRetry: showRetry ? () => _ctx.Run(() => c.RetryTurnAsync(captured)) : null,
                         onOpenMedia: c.OpenMediaViewer,
-                        mediaCards: mediaCards,
+                        media: mediaCards,
                         live: lv);
                     _turnViews[turn.Id] = entry = new TurnEntry(sig, structureSig, element, lv);
                 }
@@ -626,7 +626,7 @@ public sealed class ConversationStageView
         void Respond(bool allow) => _ctx.Run(() => _ctx.C.RespondApprovalAsync(req, allow));
         switch (req.Kind)
         {
-            case InteractiveRequestKind.Question:
+            case InteractiveRequestKind.UserInputQuestions:
                 var prompts = UserQuestionPrompt.ParseList(req.Params["questions"]);
                 return ZalvaBex.UI.Components.JzConversation.QuestionCard(env, prompts,
                     ans => _ctx.Run(() => _ctx.C.RespondQuestionsAsync(req, ans)));

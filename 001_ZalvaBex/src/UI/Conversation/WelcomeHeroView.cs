@@ -50,7 +50,7 @@ public static class WelcomeHeroView
         FrameworkElement? folderChip = null;
         folderChip = Dorvorix.Chip(env, current, c.IsUsingGeneralWorkspace ? "\uE8F1" : "\uE8B7",
             onClick: () => folderFlyout.ShowAt(folderChip),
-            trailingChevron: true, filled: true, tooltip: c.ActiveWorkspace);
+            chevron: true, outlined: true, tooltip: c.ActiveWorkspace);
 
         // The first listed thread, to surface the "continue last" shortcut.
         var latest = c.Threads.FirstOrDefault();
@@ -58,7 +58,7 @@ public static class WelcomeHeroView
         // With no threads the continue chip is null and only the folder chip appears.
         var pillRow = Ui.H(t.Spacing.Md,
             folderChip,
-            latest is not null ? Dorvorix.Chip(env, env.T("welcome_continueLast"), "\uE72C", () => ctx.Run(() => c.SelectThreadAsync(latest)), filled: true) : null);
+            latest is not null ? Dorvorix.Chip(env, env.T("welcome_continueLast"), "\uE72C", () => ctx.Run(() => c.SelectThreadAsync(latest)), outlined: true) : null);
         pillRow.HorizontalAlignment = HorizontalAlignment.Center;
 
         // Flat hero stack: title, folder picker.

@@ -259,7 +259,7 @@ public sealed class RightInspectorView
         if (c.PreviewNoticeKey is { } notice)
         {
             var path = Ui.Text(sel.ResolvedPath, theme.Type.Code, theme.FgMuted, 2, TextAlignment.Left);
-            var blocked = Ui.V(theme.Spacing.Lg, Dorvorix.Banner(env, env.T(notice), BannerTone.Error), path, reveal);
+            var blocked = Ui.V(theme.Spacing.Lg, Dorvorix.Banner(env, env.T(notice), BannerTone.Danger), path, reveal);
             blocked.Padding = Ui.Pad(theme.Spacing.Xl);
             return blocked;
         }

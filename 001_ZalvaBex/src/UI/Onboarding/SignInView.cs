@@ -154,16 +154,16 @@ public static class SignInView
                 Ui.Box(link, t.BgCodeBlock, t.Radii.Md, Ui.Pad(t.Spacing.Md), null, 1),
                 Ui.H(t.Spacing.Md,
                     Dorvorix.Button(env, env.T("auth_openBrowser"), "\uE774", JzButtonVariant.Primary,
-                        () => PathOpener.OpenWebUrl(fallbackUrl), shadow: false),
+                        () => PathOpener.OpenWebUrl(fallbackUrl)),
                     Dorvorix.Button(env, env.T("auth_copyLink"), "\uE8C8", JzButtonVariant.Secondary,
-                        () => Ui.CopyToClipboard(fallbackUrl), shadow: false)));
+                        () => Ui.CopyToClipboard(fallbackUrl))));
             card.Children.Add(Ui.Box(fallback, t.BgSurface, t.Radii.Lg, Ui.Pad(t.Spacing.Lg), null, 1));
         }
 
         // Cancel is added last so it stays below the fallback section whether or not that section
         // exists.
         var cancel = Dorvorix.Button(env, env.T("common_cancel"), null, JzButtonVariant.Secondary,
-            ctx.C.CancelSignIn, shadow: false);
+            ctx.C.CancelSignIn);
         cancel.HorizontalAlignment = HorizontalAlignment.Center;
         card.Children.Add(cancel);
 

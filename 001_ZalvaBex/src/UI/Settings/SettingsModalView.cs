@@ -159,7 +159,7 @@ public sealed class SettingsModalView
 
         var account = Dorvorix.SidebarRow(env, c.AccountDisplayName, "\uE77B",
             selected: c.SettingsTab == SettingsTab.Account,
-            onTap: () => c.OpenSettings(SettingsTab.Account));
+            onSelect: () => c.OpenSettings(SettingsTab.Account));
         var foot = new Border { Child = account, Padding = Ui.Pad(t.Spacing.Md) };
         Grid.SetRow(foot, 3); g2.Children.Add(foot);                           // Row 3
 
@@ -245,7 +245,7 @@ public sealed class SettingsModalView
                 new ProgressBar { Value = downloading.Progress * 100, Maximum = 100, Width = 180 }),
             UpdateState.Verifying verifying => Ui.H(t.Spacing.Sm,
                 Dorvorix.Spinner(env, 14), Ui.Text(env.T("update_verifying", "version", verifying.Version), t.Type.Caption, t.FgMuted)),
-            UpdateState.ReadyToRestart ready => Dorvorix.NativeButton(env, env.T("update_readyButton", "version", ready.Version), c.RequestRestartToUpdate, primary: true),
+            UpdateState.ReadyToRestart ready => Dorvorix.NativeButton(env, env.T("update_readyButton", "version", ready.Version), c.RequestRestartToUpdate, accent: true),
             UpdateState.Failed => Ui.H(t.Spacing.Md,
                 Ui.Text(env.T("error_updateFailed"), t.Type.Caption, t.StatusDanger),
                 CheckButton("common_retry")),
@@ -269,19 +269,19 @@ public sealed class SettingsModalView
         var actions = Ui.H(t.Spacing.Sm,
             c.BillingLoading
                 ? Dorvorix.Spinner(env) as FrameworkElement
-                : Dorvorix.NativeButton(env, env.T("common_refresh"), () => _ctx.Run(c.RefreshBillingAsync), icon: "\uE72C"),
+                : Dorvorix.NativeButton(env, env.T("common_refresh"), () => _ctx.Run(c.RefreshBillingAsync), glyph: "\uE72C"),
             Dorvorix.NativeButton(env, env.T("settings_recharge"), c.OpenWebRecharge));
         body.Children.Add(Dorvorix.SettingsGroup(env, env.T("settings_accountBalance"),
             Dorvorix.SettingsBlock(env, Ui.Row(t.Spacing.Lg, Array.Empty<UIElement>(), summaryLine, [actions]))));
 
         if (c.BillingErrorMessage is { } err)
-            body.Children.Add(Dorvorix.Banner(env, err, BannerTone.Error));
+            body.Children.Add(Dorvorix.Banner(env, err, BannerTone.Danger));
 
         body.Children.Add(Dorvorix.Selector(env, new (bool Value, string Label)[]
         {
             (false, env.T("settings_billingTabUsage")),
             (true, env.T("settings_billingTabPurchases")),
-        }, c.BillingShowPurchases, purchases => { c.BillingShowPurchases = purchases; c.Notify(ChangeArea.Access); }));
+        }, c.BillingShowPurchases, purchases => { c.BillingShowPurchases = purchases; c.Notify(ChangeArea.Settings); }));
 
         body.Children.Add(c.BillingShowPurchases ? PurchasesTable() : UsageTable());
         return body;
@@ -450,7 +450,7 @@ public sealed class SettingsModalView
         var keyGroup = Dorvorix.SettingsGroup(env, env.T("settings_accountKeyLabel"), Dorvorix.SettingsBlock(env, keyBlock));
         var stack = Ui.V(t.Spacing.Xl, accountGroup, keyGroup);
         // The error banner is inserted at the top so it appears above the account details.
-        if (_ctx.C.BillingErrorMessage is { } err) stack.Children.Insert(0, Dorvorix.Banner(env, err, BannerTone.Error));
+        if (_ctx.C.BillingErrorMessage is { } err) stack.Children.Insert(0, Dorvorix.Banner(env, err, BannerTone.Danger));
         return stack;
     }
 
@@ -513,7 +513,7 @@ public sealed class SettingsModalView
             var saved = Ui.Text("", t.Type.Caption, t.FgMuted);
             saved.VerticalAlignment = VerticalAlignment.Center;
             body.Children.Add(Ui.H(t.Spacing.Md,
-                Dorvorix.NativeButton(env, env.T("common_save"), () => { c.CreateOrSaveInstructions(); saved.Text = env.T("common_saved"); }, primary: true),
+                Dorvorix.NativeButton(env, env.T("common_save"), () => { c.CreateOrSaveInstructions(); saved.Text = env.T("common_saved"); }, accent: true),
                 saved));
         }
         return body;
@@ -545,7 +545,7 @@ public sealed class SettingsModalView
             ? Ui.Text(env.T("settings_logsEmpty"), t.Type.Caption, t.FgMuted)
             : Ui.V(t.Spacing.Sm,
                 Ui.Row(0, Array.Empty<UIElement>(), null,
-                    [Dorvorix.NativeButton(env, env.T("common_copy"), () => Ui.CopyToClipboard(string.Join("\n", c.DaemonLogs)), icon: "\uE8C8")]),
+                    [Dorvorix.NativeButton(env, env.T("common_copy"), () => Ui.CopyToClipboard(string.Join("\n", c.DaemonLogs)), glyph: "\uE8C8")]),
                 Ui.Box(SelectableCode(t, combined), t.BgCodeBlock, t.Radii.Md, Ui.Pad(t.Spacing.Md)));
         return Ui.V(t.Spacing.Xl,
             Dorvorix.SettingsGroup(env, env.T("settings_daemonStatus"), Dorvorix.SettingsBlock(env, statusRow), Dorvorix.SettingsBlock(env, paths)),

@@ -34,10 +34,6 @@ public sealed class AppShellView
     private ChangeArea _pending;
     private bool _queued;
     private (bool Dark, SupportedLocale Locale, Type? Auth)? _builtFor;
-    // The sidebar skips its repaint on a Threads change while its inputs are
-    // unchanged: keyed on exactly the fields it reads — the active thread and
-    // each thread's id, title and run-state.
-    private string? _sidebarSessionKey;
 
     public AppShellView(ShellContext ctx)
     {
@@ -81,9 +77,9 @@ public sealed class AppShellView
             // Flush. Their areas are OR-ed together so none is dropped.
             if (_queued) return;
             _queued = true;
-            ctx.Dispatcher.TryEnqueue(DispatcherQueuePriority.Normal, Flush);
+            ctx.Dispatcher.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Normal, Flush);
         };
-        Render(ChangeArea.AllMask);
+        Render(ChangeArea.All);
     }
 
     public FrameworkElement Root => _root;
@@ -117,17 +113,6 @@ public sealed class AppShellView
         // the queued call then finds the mask already drained.
         if (area == 0) return;
         Render(area);
-    }
-
-    private string SidebarSessionKey()
-    {
-        var c = _ctx.C;
-        var sb = new System.Text.StringBuilder(c.ActiveThreadId ?? "");
-        // The key lists the active thread and each session's id, title and run state in
-        // enumeration order. A reorder, rename, state change, add or remove therefore changes the
-        // key, while changes to any other field do not.
-        foreach (var (id, s) in c.Sessions) sb.Append('|').Append(id).Append(':').Append(s.Title).Append(':').Append((int)s.RunState);
-        return sb.ToString();
     }
 
     private void Render(ChangeArea area)
@@ -179,34 +164,26 @@ public sealed class AppShellView
         _inspectorRule.Background = t.BorderSubtle;
         _stageHost.Background = _inspectorHost.Background = t.BgCanvas;
 
-        // Sidebar repaints on Header|CommandPalette|Navigation, and on Threads
-        // only when its session key actually changed — skipping unrelated
-        // ripples such as an agent token stream, which otherwise paid a full
-        // repaint per frame.
-        if (_sidebar is null) { _sidebar = new WorkspaceSidebarView(_ctx); _sidebarHost.Child = _sidebar.Root; _sidebarSessionKey = SidebarSessionKey(); }
-        else if ((area & (ChangeArea.Header | ChangeArea.CommandPalette | ChangeArea.Navigation)) != 0
-            || ((area & ChangeArea.Threads) != 0 && SidebarSessionKey() != _sidebarSessionKey))
-        {
-            // The key is recomputed here rather than reused from the condition, because a Header,
-            // CommandPalette or Navigation repaint skips the comparison entirely.
-            _sidebarSessionKey = SidebarSessionKey();
-            using var _t = RenderProbe.Time("sidebar"); _sidebar.Render();
-        }
+        // Sidebar repaints on Threads, which the core raises for a listing, a new, renamed or
+        // deleted thread, a pin, alias or folder change, the search query and a run-state
+        // change; an agent token stream raises only Session and never repaints it.
+        if (_sidebar is null) { _sidebar = new WorkspaceSidebarView(_ctx); _sidebarHost.Child = _sidebar.Root; }
+        else if ((area & ChangeArea.Threads) != 0) { using var _t = RenderProbe.Time("sidebar"); _sidebar.Render(); }
         if (_stage is null) { _stage = new ConversationStageView(_ctx); _stageHost.Child = _stage.Root; }
         else { using var _t = RenderProbe.Time("stage"); _stage.Render(area); }
         if (c.InspectorOpen)
         {
             if (_inspector is null) { _inspector = new RightInspectorView(_ctx); _inspectorHost.Child = _inspector.Root; }
-            else if ((area & (ChangeArea.Navigation | ChangeArea.Skills | ChangeArea.Modes)) != 0) _inspector.Render();
+            else if ((area & ChangeArea.Inspector) != 0) _inspector.Render();
         }
         if (c.SettingsOpen)
         {
             if (_settings is null) { _settings = new SettingsModalView(_ctx); _overlayHost.Children.Clear(); _overlayHost.Children.Add(Scrim(t)); _overlayHost.Children.Add(_settings.Root); }
-            else if ((area & (ChangeArea.Settings | ChangeArea.Models | ChangeArea.SettingsHealth | ChangeArea.Android)) != 0) _settings.Render();
+            else if ((area & (ChangeArea.Settings | ChangeArea.Daemon)) != 0) _settings.Render();
             _overlayHost.Visibility = Visibility.Visible;
         }
         else { _settings = null; _overlayHost.Children.Clear(); _overlayHost.Visibility = Visibility.Collapsed; }
-        // The thread-search palette repaints on SearchQuery + Threads + Modes
+        // The thread-search palette repaints on Threads (the query and the listing raise it)
         // and stays cheap; the scrim tap dismisses it like the settings modal.
         if (c.SearchPaletteOpen)
         {
@@ -217,7 +194,7 @@ public sealed class AppShellView
                 _paletteHost.Children.Add(Scrim(t, c.CloseSearchPalette));
                 _paletteHost.Children.Add(_palette.Root);
             }
-            else if ((area & (ChangeArea.SearchQuery | ChangeArea.Threads | ChangeArea.Modes)) != 0) _palette.Render();
+            else if ((area & ChangeArea.Threads) != 0) _palette.Render();
             _paletteHost.Visibility = Visibility.Visible;
         }
         else { _palette = null; _paletteHost.Children.Clear(); _paletteHost.Visibility = Visibility.Collapsed; }

@@ -203,7 +203,7 @@ public sealed class MainWindow : Window
         {
             // Waits at most 2 seconds. Only a timeout is swallowed, and the stop task itself is
             // not cancelled by the wait.
-            await Context.Coordinator.Daemon.StopAsync().WaitAsync(TimeSpan.FromSeconds(2));
+            await Context.C.Daemon.StopAsync().WaitAsync(TimeSpan.FromSeconds(2));
         }
         catch (TimeoutException)
         {
@@ -268,20 +268,20 @@ public sealed class ShellContext
 
     public ShellContext(AppCoordinator coordinator, MainWindow window)
     {
-        Coordinator = coordinator;
+        C = coordinator;
         Window = window;
         // Must be constructed on the UI thread; the queue is captured from the calling thread.
         Dispatcher = DispatcherQueue.GetForCurrentThread();
         DragRegions = new List<FrameworkElement>();
     }
 
-    public AppCoordinator Coordinator { get; }
+    public AppCoordinator C { get; }
     public MainWindow Window { get; }
     public DispatcherQueue Dispatcher { get; }
-    public JzEnv Env => new(JzTheme.For(Coordinator.EffectiveIsDark), Coordinator.Localizer);
+    public JzEnv Env => new(JzTheme.For(C.EffectiveIsDark), C.Localizer);
 
     /// <summary>Fire-and-forget async UI actions with a single error path.</summary>
-    public async void Run(Func<Task> action)
+    public async Task Run(Func<Task> action)
     {
         try
         {
@@ -291,7 +291,7 @@ public sealed class ShellContext
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
-            Coordinator.ShowBanner(ex.Message, BannerTone.Error);
+            C.ShowBanner(ex.Message, BannerTone.Danger);
         }
     }
 
@@ -314,7 +314,7 @@ public sealed class ShellContext
             CloseButtonText = env.T("common_cancel"),
             DefaultButton = destructive ? ContentDialogButton.Close : ContentDialogButton.Primary,
             XamlRoot = host.XamlRoot,
-            RequestedTheme = Coordinator.EffectiveIsDark ? ElementTheme.Dark : ElementTheme.Light,
+            RequestedTheme = C.EffectiveIsDark ? ElementTheme.Dark : ElementTheme.Light,
         };
         _dialogOpen = true;
         try

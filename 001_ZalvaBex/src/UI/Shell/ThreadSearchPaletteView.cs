@@ -137,10 +137,10 @@ public sealed class ThreadSearchPaletteView
             var content = Row(th.Spacing.Md, Icon("\uE8BD", th.Type.Icon, th.FgMuted),
                 H(th.Spacing.Md, titleLine, projectLabel), trailing);
             var box = Box(content, th.Transparent, th.Radii.Md, Pad(th.Spacing.MdPlus, th.Spacing.Md),
-                border: null, borderThickness: 1);
+                stroke: null, strokeThickness: 1);
             var captured = thread;
             var row = new Pressable(box, () => Open(captured),
-                (_, hover) => box.Background = hover ? th.BgHover : th.Transparent, overlay: true);
+                (_, hover) => box.Background = hover ? th.BgHover : th.Transparent);
             AutomationProperties.SetName(row, title);
             _results.Children.Add(row);
         }

@@ -1,5 +1,4 @@
 using ZalvaBex.Agent;
-using ZalvaBex.App.Environment;
 using ZalvaBex.Protocol;
 using ZalvaBex.Theme;
 using ZalvaBex.UI.Components;
@@ -221,7 +220,7 @@ public sealed class WorkspaceSidebarView
                     // the state either way.
                     if (!_collapsedFolders.Remove(folder)) _collapsedFolders.Add(folder);
                     Render();
-                }, hoverable: true);
+                });
             Ui.Tooltip(folderButton, folder);
             label = folderButton;
         }
@@ -356,9 +355,9 @@ public sealed class WorkspaceSidebarView
         }
         return Dorvorix.SidebarRow(env, title, glyph: null,
             selected: c.ActiveThreadId == thread.Id,
-            onClick: () => _ctx.Run(() => c.SelectThreadAsync(thread)),
-            runState: c.RunStateFor(thread),
-            trailingMeta: env.Loc.RelativeTime(thread.UpdatedAt ?? thread.CreatedAt),
+            onSelect: () => _ctx.Run(() => c.SelectThreadAsync(thread)),
+            state: c.RunStateFor(thread),
+            trailingTime: env.Loc.RelativeTime(thread.UpdatedAt ?? thread.CreatedAt),
             onRename: () =>
             {
                 _renamingThreadId = thread.Id;
@@ -369,7 +368,7 @@ public sealed class WorkspaceSidebarView
                 // Deletion runs only after the user confirms; cancelling leaves the thread as it
                 // is.
                 if (await _ctx.ConfirmAsync(env.T("sidebar_deleteThreadTitle"), env.T("sidebar_deleteThreadDesc"),
-                        env.T("common_delete"), danger: true))
+                        env.T("common_delete"), destructive: true))
                 {
                     await c.DeleteThreadAsync(thread.Id);
                 }

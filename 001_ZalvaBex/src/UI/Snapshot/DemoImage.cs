@@ -49,6 +49,19 @@ public static partial class DemoImage
         Chunk(file, "IEND", []);
     }
 
+    private static void Chunk(Stream file, string type, byte[] data)
+    {
+        // A PNG chunk: big-endian data length, then type and data, then the CRC of type and data.
+        byte[] length = new byte[4];
+        BinaryPrimitives.WriteInt32BigEndian(length, data.Length);
+        file.Write(length);
+        byte[] typed = [.. System.Text.Encoding.ASCII.GetBytes(type), .. data];
+        file.Write(typed);
+        byte[] crc = new byte[4];
+        BinaryPrimitives.WriteUInt32BigEndian(crc, Crc32(typed));
+        file.Write(crc);
+    }
+
     private static uint Crc32(byte[] bytes)
     {
         // Standard reflected CRC-32 (polynomial 0xEDB88320) with the initial value and final value

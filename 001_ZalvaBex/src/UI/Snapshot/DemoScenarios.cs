@@ -28,6 +28,8 @@ public static class DemoScenarios
         // of seeding.
         long now = System.DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 
+        // The scene's auth state is set here, so the shell shows it rather than its loading view.
+        c.IsBootstrappingAuth = false;
         // The sign-in scenes stop before any workspace is seeded.
         if (scenario == "signin")
         {
@@ -211,7 +213,7 @@ public static class DemoScenarios
                 // choice options.
                 poster.EnqueueInteractive(new PendingInteractiveRequest(
                     RpcRequestId.FromInt(42),
-                    InteractiveRequestKind.UserInput,
+                    InteractiveRequestKind.UserInputQuestions,
                     poster.ThreadId,
                     "item/tool/requestUserInput",
                     System.Text.Json.Nodes.JsonNode.Parse($$"""

@@ -63,7 +63,7 @@ public static class SnapshotRunner
             OpenUrl = _ => true,
         };
         DemoScenarios.Apply(o.Scenario, coordinator, tmp);
-        var window = new MainWindow(coordinator, isSnapshotCapture: true);
+        var window = new MainWindow(coordinator, snapshotMode: true);
         // The gallery replaces the main window content but keeps the same window, size and capture
         // path.
         if (o.Scenario == "showcase")
