@@ -28,7 +28,7 @@ internal static class AccountMethods
             "account/logout" => Logout(),
             _ => throw new JsonRpcStubException(-32601, $"Method not found: {method}"),
         };
-        return Task.FromResult(result);
+        return Task.FromResult<JsonNode?>(result);
     }
 
     /// <summary>The signed-in account: auth.json must hold a key and caldano-account.json must load.</summary>

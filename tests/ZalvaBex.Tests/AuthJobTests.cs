@@ -20,7 +20,7 @@ public class AuthJobTests
     private static async Task<string> WaitForAuthorizeUrl(AppCoordinator c)
     {
         await TestHost.WaitUntil(() => c.AuthState is AuthState.SigningIn { FallbackAuthorizeUrl: not null });
-        return ((AuthState.SigningIn)c.AuthState).FallbackAuthorizeUrl;
+        return ((AuthState.SigningIn)c.AuthState).FallbackAuthorizeUrl!;
     }
 
     [Fact]
