@@ -140,7 +140,10 @@ public sealed partial class App : Microsoft.UI.Xaml.Application,
     private void InitializeComponent() =>
         Resources.MergedDictionaries.Add(new Microsoft.UI.Xaml.Controls.XamlControlsResources());
 
+    /// <summary>Looks up the XAML type of a .NET type in the WinUI controls' metadata.</summary>
     public IXamlType GetXamlType(Type type) => ControlsProvider.GetXamlType(type);
+    /// <summary>Looks up a XAML type by its full name in the WinUI controls' metadata.</summary>
     public IXamlType GetXamlType(string fullName) => ControlsProvider.GetXamlType(fullName);
+    /// <summary>The XML namespace definitions of the WinUI controls.</summary>
     public XmlnsDefinition[] GetXmlnsDefinitions() => ControlsProvider.GetXmlnsDefinitions();
 }

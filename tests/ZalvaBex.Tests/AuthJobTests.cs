@@ -118,5 +118,10 @@ public class AuthJobTests
         var failed = Assert.IsType<AuthState.Failed>(c.AuthState);
         Assert.Contains("jz", failed.Message);
         Assert.Equal(failed.Message, c.BannerMessage);
+
+        var first = TestHost.NewCoordinator();
+        first.EnvironmentOverrides["JZ_BINARY_PATH"] = c.EnvironmentOverrides["JZ_BINARY_PATH"];
+        await Assert.ThrowsAsync<AgentBinaryNotFoundException>(first.BootstrapAsync);
+        Assert.False(first.IsBootstrappingAuth);
     }
 }

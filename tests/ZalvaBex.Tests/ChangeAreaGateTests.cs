@@ -30,6 +30,14 @@ public class ChangeAreaGateTests
         {
             // Sidebar: threads listed at start, new, renamed and deleted threads, pins, aliases, removed folders.
             await Raises(ChangeArea.Threads, c.StartDaemonAndRefreshAsync, () => c.Threads.Count == 1);
+            // Opening a thread whose history is not loaded yet: its dot repaints once the run state changed.
+            var hello = c.Threads[0];
+            var dotRepainted = false;
+            void OnChanged(ChangeArea a) => dotRepainted |= (a & ChangeArea.Threads) != 0 && c.Sessions[hello.Id].RunState == SessionRunState.Completed;
+            c.Changed += OnChanged;
+            await c.SelectThreadAsync(hello);
+            c.Changed -= OnChanged;
+            Assert.True(dotRepainted);
             c.SetDefaultPermissionMode(ComposerPermissionMode.FullAccess);
             await Does(ChangeArea.Threads, () => c.StartNewDraftThread());
             await Raises(ChangeArea.Threads, () => AgentSession.SendAsync(c, "write: notes.txt\nline"), () => c.Threads.Count == 2);

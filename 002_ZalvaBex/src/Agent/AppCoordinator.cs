@@ -213,11 +213,10 @@ public sealed class AppCoordinator
     {
         // The callback passes intermediate auth states back through the UI context while detection
         // runs.
-        AuthState = await Auth.DetectAsync(ResolveJzBinary(), ChildEnvironment(), t => Post(() => { AuthState = t; Notify(ChangeArea.Auth); }));
-        // The flag clears only after detection, so the shell leaves its loading view once the
-        // state is known.
-        IsBootstrappingAuth = false;
-        Notify(ChangeArea.Auth);
+        try { AuthState = await Auth.DetectAsync(ResolveJzBinary(), ChildEnvironment(), t => Post(() => { AuthState = t; Notify(ChangeArea.Auth); })); }
+        // The flag clears once detection ends, failed or not, so the shell leaves its loading
+        // view and a failure reaches the sign-in screen as a banner.
+        finally { IsBootstrappingAuth = false; Notify(ChangeArea.Auth); }
         if (AuthState is AuthState.SignedIn)
         {
             try { await StartDaemonAndRefreshAsync(); }
@@ -586,7 +585,7 @@ public sealed class AppCoordinator
             finally
             {
                 session.IsLoadingHistory = false;
-                Notify(ChangeArea.Session);
+                Notify(ChangeArea.Session | ChangeArea.Threads);
             }
         }
         // The resume is started without being awaited, so selection stays responsive. Retry and

@@ -17,6 +17,7 @@ public sealed class NullDesktopNotifier : IDesktopNotifier
     }
 }
 
+/// <summary>Shapes the text a desktop notification shows.</summary>
 public static class DesktopNotificationFormatter
 {
     /// <summary>

@@ -6,8 +6,9 @@ namespace ZalvaBex.Workspace;
 public static class AppUpdater
 {
     /// <summary>
-    /// An installed app checks every four hours. A development build (run from a source checkout,
-    /// which has ZalvaBex.sln above it) does not, unless ZALVABEX_UPDATE_URL points it at a feed.
+    /// Whether the background loop that checks every four hours starts: it does in an installed app,
+    /// and not in a development build (run from a source checkout, which has ZalvaBex.sln above it)
+    /// unless ZALVABEX_UPDATE_URL points it at a feed. The one check at start runs either way.
     /// </summary>
     public static bool ShouldRunAutomaticChecks(string appBaseDir, Dictionary<string, string> env)
     {
