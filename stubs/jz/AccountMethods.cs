@@ -1,8 +1,10 @@
 // Stand-in for the agent's account session with the Caldano sign-in service: account/read, account/login/start,
 // account/login/cancel and account/logout. The sign-in page is a loopback address; whoever opens it is signed in
 // as the local user, and the session is written to CODEX_HOME/auth.json and CODEX_HOME/caldano-account.json.
+// Each key it issues is told to the billing stand-in at CALDANO_API_URL (POST /test/accounts), so billing knows it.
 using System.Collections.Concurrent;
 using System.Net;
+using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
@@ -13,6 +15,7 @@ namespace JzStub;
 internal static class AccountMethods
 {
     private static readonly ConcurrentDictionary<string, HttpListener> Logins = new();
+    private static readonly HttpClient Billing = new() { Timeout = TimeSpan.FromSeconds(10) };
 
     private static string AuthFile => Path.Combine(Program.Home, "auth.json");
     private static string AccountFile => Path.Combine(Program.Home, "caldano-account.json");
@@ -69,7 +72,7 @@ internal static class AccountMethods
             {
                 var ctx = await listener.GetContextAsync();
                 var mine = ctx.Request.Url?.AbsolutePath == "/authorize" && ctx.Request.QueryString["login_id"] == loginId;
-                if (mine) SignIn();
+                if (mine) await SignInAsync();
                 var html = mine ? "<html><body><p>Signed in. You can close this page.</p></body></html>"
                     : "<html><body><p>Not a sign-in address.</p></body></html>";
                 var body = Encoding.UTF8.GetBytes(html);
@@ -90,7 +93,7 @@ internal static class AccountMethods
     }
 
     /// <summary>Writes the session as the sign-in service would hand it over: a new key for the local user.</summary>
-    private static void SignIn()
+    private static async Task SignInAsync()
     {
         var key = "sk-" + Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
         var user = Environment.UserName;
@@ -101,10 +104,21 @@ internal static class AccountMethods
             ["key_id"] = "key-" + key[3..11],
             ["expires_at"] = DateTimeOffset.Now.AddDays(30).ToString("yyyy-MM-ddTHH:mm:sszzz"),
         };
-        if (Environment.GetEnvironmentVariable("CALDANO_API_URL") is { Length: > 0 } api) account["api_url"] = api;
+        var api = Environment.GetEnvironmentVariable("CALDANO_API_URL");
+        if (api is { Length: > 0 }) account["api_url"] = api;
         File.WriteAllText(AuthFile, new JsonObject { ["OPENAI_API_KEY"] = key }.ToJsonString());
         File.WriteAllText(AccountFile, account.ToJsonString());
         Program.Log($"signed in as {user} ({account["key_id"]})");
+        if (string.IsNullOrEmpty(api)) return;
+        try
+        {
+            var body = new JsonObject { ["key"] = key, ["username"] = user, ["email"] = account["email"]!.DeepClone() };
+            (await Billing.PostAsJsonAsync(api.TrimEnd('/') + "/test/accounts", body)).EnsureSuccessStatusCode();
+        }
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException)
+        {
+            Program.Log($"billing at {api} not told of the key: {e.Message}");
+        }
     }
 
     private static JsonObject CancelLogin(string loginId, Action<string, JsonObject> notify)

@@ -1,7 +1,8 @@
 // Stands in for the billing API that BillingClient reads (CALDANO_API_URL): GET /openapi/account/profile,
 // /expenses and /purchases with the key in X-API-KEY, each answered in the envelope {code, message, data}.
-// It holds accounts in memory; a test registers one (POST /test/accounts) and adds records to it
-// (POST /test/records). Until records are added an account is unpaid: balance 0, empty lists.
+// It holds accounts in memory; the sign-in stand-in (stubs/jz) registers each key it issues, and a test may
+// register one (POST /test/accounts) and add records to it (POST /test/records). Until records are added an
+// account is unpaid: balance 0, empty lists.
 using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
 

@@ -39,7 +39,9 @@ public class AuthJobTests
     [Fact]
     public async Task SignInThroughBrowserAddressStartsDaemonAndCatalogs()
     {
+        using var web = new WebStub();
         var c = TestHost.NewCoordinator();
+        c.EnvironmentOverrides["CALDANO_API_URL"] = web.BaseUrl;
         await c.BootstrapAsync();
 
         await SignInAsync(c);
@@ -49,6 +51,8 @@ public class AuthJobTests
         Assert.Equal(c.EnvironmentOverrides["CALDANO_API_URL"], account.ApiUrl);
         Assert.True(c.IsDaemonRunning && c.Daemon.IsRunning);
         Assert.NotEmpty(c.Models);
+        Assert.Null(c.BillingError);
+        Assert.Equal(0, c.AccountProfile!.Bean);
         await c.Daemon.StopAsync();
     }
 
