@@ -116,9 +116,12 @@ public class AuthJobTests
     {
         var c = TestHost.NewCoordinator();
         c.EnvironmentOverrides["JZ_BINARY_PATH"] = Path.Combine(TestHost.TempDir(), "jz");
+        var failureRaisedAuth = false;
+        c.Changed += a => failureRaisedAuth |= (a & ChangeArea.Auth) != 0 && c.AuthState is AuthState.Failed;
 
         await c.StartCaldanoSignInAsync();
 
+        Assert.True(failureRaisedAuth);
         var failed = Assert.IsType<AuthState.Failed>(c.AuthState);
         Assert.Contains("jz", failed.Message);
         Assert.Equal(failed.Message, c.BannerMessage);

@@ -264,6 +264,7 @@ public sealed class AppCoordinator
             or ZalvaBex.Protocol.TransportClosedException)
         {
             this.AuthState = new AuthState.Failed(ex.Message);
+            Notify(ChangeArea.Auth);
             ShowBanner(ex.Message, BannerTone.Warning);
         }
     }

@@ -110,7 +110,7 @@ public sealed class JzLocalizer
                 if (File.Exists(path))
                     empty = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(path)) ?? empty;
             }
-            catch (JsonException) { }
+            catch (Exception e) when (e is JsonException or IOException or UnauthorizedAccessException) { }
             Cache[path] = empty;
             return empty;
         }

@@ -88,12 +88,16 @@ public static partial class PathOpener
         // digits is not read as a one-letter path with a line suffix.
         if (m.Success && m.Groups["path"].Value.Length > 1)
         {
-            // \d+ guarantees digits, but a run longer than int range makes int.Parse throw
-            // OverflowException, which the catches below do not cover.
-            line = int.Parse(m.Groups["line"].Value, System.Globalization.CultureInfo.InvariantCulture);
-            column = m.Groups["col"].Success
-                ? int.Parse(m.Groups["col"].Value, System.Globalization.CultureInfo.InvariantCulture)
-                : (int?)null;
+            // \d+ guarantees digits; a run longer than int range cannot be a line or column, so the
+            // reference is not resolved.
+            try
+            {
+                line = int.Parse(m.Groups["line"].Value, System.Globalization.CultureInfo.InvariantCulture);
+                column = m.Groups["col"].Success
+                    ? int.Parse(m.Groups["col"].Value, System.Globalization.CultureInfo.InvariantCulture)
+                    : (int?)null;
+            }
+            catch (OverflowException) { return null; }
             raw = m.Groups["path"].Value;
         }
 
