@@ -326,7 +326,9 @@ public static class Ui
         // file rewritten in place misses the cache and gets a fresh poster. An unreadable stamp
         // becomes DateTime.MinValue, so such files share one stamp value and key only on size and
         // path.
-        string key = $"{size}|{SafeStamp(path).Ticks}|{path}";
+        // Upper-cased, so the case-insensitive cache and the LRU list hold the same string for
+        // any spelling of one path.
+        string key = $"{size}|{SafeStamp(path).Ticks}|{path}".ToUpperInvariant();
         if (Posters.TryGetValue(key, out var cached))
         {
             // A hit moves the key to the front of the LRU list, so regularly shown posters survive

@@ -179,7 +179,9 @@ public static class Dorvorix
             // The ramp always starts 130 ms before the peak and stays at rest opacity until then.
             anim.KeyFrames.Add(new EasingDoubleKeyFrame { KeyTime = peak - TimeSpan.FromMilliseconds(130), Value = 0.25 });
             anim.KeyFrames.Add(new EasingDoubleKeyFrame { KeyTime = peak, Value = 1.0, EasingFunction = new SineEase() });
-            anim.KeyFrames.Add(new EasingDoubleKeyFrame { KeyTime = peak + TimeSpan.FromMilliseconds(400), Value = 0.25, EasingFunction = new SineEase() });
+            // The fade-back ends by the cycle's end, so the later dots fade faster instead of
+            // being cut and snapping back when the loop restarts.
+            anim.KeyFrames.Add(new EasingDoubleKeyFrame { KeyTime = TimeSpan.FromMilliseconds(Math.Min(peak.TotalMilliseconds + 400, cycle.TotalMilliseconds)), Value = 0.25, EasingFunction = new SineEase() });
             anim.KeyFrames.Add(new DiscreteDoubleKeyFrame { KeyTime = cycle, Value = 0.25 });
             Storyboard.SetTarget(anim, dot);
             Storyboard.SetTargetProperty(anim, "Opacity");
@@ -371,10 +373,13 @@ public static class Dorvorix
             // Events raised before construction finishes are ignored, so building the bar never
             // calls onSelect.
             if (!ready) return;
-            // A cleared selection gives no tag and is ignored, and choosing the value passed in as
+            // A cleared selection gives no tag and is ignored, and choosing the value already
             // selected raises no callback.
             if ((bar.SelectedItem as SelectorBarItem)?.Tag is T value && !EqualityComparer<T>.Default.Equals(value, selected))
+            {
+                selected = value;
                 onSelect(value);
+            }
         };
         ready = true;
         return bar;

@@ -66,7 +66,8 @@ public sealed class VideoSurface : Grid
 
     public void Play()
     {
-        if (_player is not null) { _player.Play(); return; }
+        // A finished track is rewound first, as in Toggle.
+        if (_player is not null) { if (_ended) { _ended = false; _player.PlaybackSession.Position = TimeSpan.Zero; } _player.Play(); return; }
         // AutoPlay starts playback as soon as the source opens, so the first tap both creates and
         // plays.
         var player = new MediaPlayer { AutoPlay = true, Source = MediaSource.CreateFromUri(new Uri(_path)) };

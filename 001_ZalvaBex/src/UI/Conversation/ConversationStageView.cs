@@ -153,6 +153,9 @@ public sealed class ConversationStageView
                 _renderedThreadId = session.ThreadId;
                 _visibleTurnCount = TurnWindow;
                 _builtTurnLimit = FirstPaintTurns;
+                // A batch still queued for the previous thread is dropped when it runs, so the new
+                // thread queues its own.
+                _fillQueued = false;
                 _stickToBottom = true;
             }
             using (RenderProbe.Time("stage.details")) RenderDetails(session);
@@ -176,6 +179,9 @@ public sealed class ConversationStageView
         var body = new Grid();
         body.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
         body.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        // The shared scroll viewer may still sit in the body built for an earlier conversation;
+        // an element can have only one parent, so it is taken out of that grid first.
+        (_timelineScroll.Parent as Panel)?.Children.Remove(_timelineScroll);
         body.Children.Add(_timelineScroll);
 
         var composerWrap = _composer.Mount();
@@ -525,7 +531,7 @@ public sealed class ConversationStageView
         }
 
         // Each batch re-enters RenderTimeline, which queues the next batch while IsFilling stays
-        // true. _fillQueued keeps at most one batch pending.
+        // true. _fillQueued keeps at most one batch pending for the thread shown.
         if (IsFilling && !_fillQueued)
         {
             _fillQueued = true;

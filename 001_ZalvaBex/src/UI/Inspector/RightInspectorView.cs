@@ -299,11 +299,11 @@ public sealed class RightInspectorView
             // is not restarted on every selection.
             _fileWeb ??= new JzCodeDiffWebView(c.HandleChatFileLink, env.Theme.BgCanvas);
             _fileWeb.Show(env.Theme.IsDark, new InspectorWebPayload.File(sel.ResolvedPath, text, sel.Line));
-            // The single file web view may still be parented to the stage built by an earlier
+            // The single file web view may still be parented to the grid built by an earlier
             // Render; detach it first, because an element can have only one parent.
-            if (_fileWeb.Root.Parent is Border previousHost)
+            if (_fileWeb.Root.Parent is Panel previousHost)
             {
-                previousHost.Child = null;
+                previousHost.Children.Remove(_fileWeb.Root);
             }
             return _fileWeb.Root;
         }

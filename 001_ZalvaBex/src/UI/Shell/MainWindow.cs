@@ -116,9 +116,9 @@ public sealed class MainWindow : Window
     }
 
     /// <summary>
-    /// Recomputes the mouse-passthrough rectangles (buttons, inputs, dropdowns —
-    /// anything interactive) that punch holes in the otherwise drag-enabled
-    /// client region. Coalesced to one pass per dispatcher turn.
+    /// Recomputes the caption drag rectangles from the transparent drag strips
+    /// the views register; the rest of the client region, buttons and inputs
+    /// included, takes clicks. Coalesced to one pass per dispatcher turn.
     /// </summary>
     private void QueueDragRegionUpdate()
     {

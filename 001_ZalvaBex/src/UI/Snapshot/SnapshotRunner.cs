@@ -101,8 +101,9 @@ public static class SnapshotRunner
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
-            await File.WriteAllTextAsync(o.Out + ".error.txt", ex.ToString());
+            // Set before the error file is written, so a failed write still exits with 1.
             App.ExitCode = 1;
+            await File.WriteAllTextAsync(o.Out + ".error.txt", ex.ToString());
         }
         finally
         {
@@ -112,7 +113,7 @@ public static class SnapshotRunner
                 // exiting.
                 Directory.Delete(tempRoot, true);
             }
-            catch (IOException)
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {
                 // Shutdown must proceed regardless of temp-directory state.
             }
