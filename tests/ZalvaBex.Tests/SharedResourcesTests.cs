@@ -15,7 +15,7 @@ public class SharedResourcesTests
         JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(Path.Combine(SharedDir, "messages", name + ".json")))!;
 
     private static IEnumerable<string> SourceFiles(string project) =>
-        Directory.EnumerateFiles(Path.Combine(TestHost.RepoRoot, project, "src"), "*.cs", SearchOption.AllDirectories);
+        Directory.EnumerateFiles(Path.Combine(TestHost.RepoRoot, "src", project), "*.cs", SearchOption.AllDirectories);
 
     private static string AllSource(string project) => string.Join("\n", SourceFiles(project).Select(File.ReadAllText));
 
@@ -43,7 +43,7 @@ public class SharedResourcesTests
     [Fact]
     public void BothCatalogsHoldEveryKeyTheCodeUses()
     {
-        var source = AllSource("001_ZalvaBex") + "\n" + AllSource("002_ZalvaBex");
+        var source = AllSource("ZalvaBex") + "\n" + AllSource("ZalvaBex.Core");
         // Key families are the prefixes of literal T("...") calls; every literal of such a family
         // counts, so keys picked by a ternary or a switch arm are included.
         var prefixes = Regex.Matches(source, @"\bT\(""([a-z][A-Za-z]*)_[A-Za-z0-9]+""")
@@ -69,7 +69,7 @@ public class SharedResourcesTests
     public void TokensCoverEveryNameTheThemeReadsAndAppearanceSwitches()
     {
         var doc = DesignTokensDocument.Load(SharedDir);
-        var ui = AllSource("001_ZalvaBex");
+        var ui = AllSource("ZalvaBex");
         string[] Names(string pattern) => Regex.Matches(ui, pattern).Select(m => m.Groups[1].Value).Distinct().ToArray();
 
         var colors = Names(@"(?:\bthis|\bt|[Tt]heme|palette)\[""([A-Za-z]+)""\]").Concat(Names(@"ColorOf\(""([A-Za-z]+)""\)")).Distinct().ToArray();
