@@ -1439,7 +1439,7 @@ public sealed class AppCoordinator
         }
     }
 
-    // MARK: - Category 1: notifications
+    // MARK: - Notifications
 
     /// <summary>Opt-in global reminders for background approvals, completions and failures.</summary>
     public IDesktopNotifier Notifier { get; set; } = NullDesktopNotifier.Instance;
@@ -1528,7 +1528,7 @@ public sealed class AppCoordinator
     /// <summary>Test harness entry point only; production code never calls this directly.</summary>
     internal void ProcessDaemonEvent(AgentDaemonEvent ev) => HandleDaemonEvent(ev);
 
-    // MARK: - Category 2: automatic thread titles
+    // MARK: - Automatic thread titles
 
     internal Task AutoTitleTask { get; private set; } = Task.CompletedTask;
     private readonly Dictionary<string, int> _autoTitlePasses = [];
@@ -1633,7 +1633,7 @@ public sealed class AppCoordinator
         Notify(ChangeArea.Threads | ChangeArea.Session);
     }
 
-    // MARK: - Category 3: auth bootstrap
+    // MARK: - Auth bootstrap
 
     /// <summary>
     /// True while bootstrap's cached-session check is still in flight; the shell presents a
@@ -1641,7 +1641,7 @@ public sealed class AppCoordinator
     /// </summary>
     public bool IsBootstrappingAuth { get; set; }
 
-    // MARK: - Category 4: model selection
+    // MARK: - Model selection
 
     public AppModelInfo? SelectedModelInfo => Models.FirstOrDefault(m => m.Model == SelectedModel);
 
@@ -1690,7 +1690,7 @@ public sealed class AppCoordinator
         return info?.DefaultReasoningEffort ?? efforts.FirstOrDefault();
     }
 
-    // MARK: - Category 5: inspector wiring
+    // MARK: - Inspector wiring
 
     public async Task ToggleInspectorAsync()
     {
@@ -1699,7 +1699,7 @@ public sealed class AppCoordinator
         else SetInspector(true);
     }
 
-    // MARK: - Category 6: software updates
+    // MARK: - Software updates
 
     public bool ConfirmUpdateWhileRunning { get; set; }
     public bool HasRunningConversation => Sessions.Values.Any(s => s.RunState is SessionRunState.Running or SessionRunState.Waiting);
