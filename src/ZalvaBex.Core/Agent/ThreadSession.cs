@@ -13,14 +13,14 @@ public sealed partial class ThreadSession
     // No need to archive Raw output indefinitely in memory.
     public const int MaxStoredToolOutputChars = 32_768;
 
-    // SPEC-007: last error message for the turn.
+    // Last error message for the turn.
     // Fetched from the turn/completed failed case or a standalone error response.
     public string? LastErrorMessage { get; set; }
 
-    // SPEC-007: context window usage (0-100). Updated from thread/tokenUsage/updated.
+    // Context window usage (0-100). Updated from thread/tokenUsage/updated.
     public int? ContextUsagePercent { get; set; }
 
-    // SPEC-007: whether this thread's turns are currently being rehydrated from history.
+    // Whether this thread's turns are currently being rehydrated from history.
     // Set true before hydration and false after commit. UI can show a "Loading..." caption.
     public bool IsLoadingHistory { get; set; }
 
@@ -76,7 +76,7 @@ public sealed partial class ThreadSession
     // Called when the user sends a message: adds a user Turn to the tail of Turns and
     // switches the session to Running. The Pending Turn is given a dummy Id "pending-{GUID}",
     // and is later replaced with the real TurnId by the turn/started notification.
-    // This is a spec §4.3 "optimistic path" Append-Only Timeline Tail Maintenance.
+    // This is the "optimistic path" of Append-Only Timeline Tail Maintenance.
     public void AppendOptimisticUserTurn(string text, IEnumerable<string>? attachments = null)
     {
         LastErrorMessage = null;
@@ -277,7 +277,7 @@ public sealed partial class ThreadSession
                         TurnIds.Add(turnId);
                     // Replace Pending Turn ("pending-{GUID}") created by user's SendMessage
                     // (AppendOptimisticUserTurn above) with the real TurnId from the server.
-                    // The spec requires the UI to show the turn
+                    // The UI has to show the turn
                     // from the time the user starts a new thread or sends a message ("Append-only
                     // Timeline tail maintenance"). The daemon waits until
                     // thread/started -> start thread -> turn/start -> turn/started
@@ -359,7 +359,7 @@ public sealed partial class ThreadSession
                     LatestDiffText = diff;
                 break;
 
-            // SPEC-007 (Codex): Update the latest turn token usage ratio based on thread/tokenUsage/updated notification.
+            // Update the latest turn token usage ratio based on thread/tokenUsage/updated notification.
             case "thread/tokenUsage/updated":
                 if (Num(p, "tokenUsage", "last", "totalTokens") is { } total
                     && Num(p, "tokenUsage", "modelContextWindow") is { } contextWindow
@@ -494,7 +494,7 @@ public sealed partial class ThreadSession
     // Convert Codex commands of variable types into human-readable strings.
     // The daemon's item/started command may arrive as an array instead of a string.
     // If Str("command") is null, concatenate the command array with a space to restore it to a readable state in the UI.
-    // (To prevent ToolCallTile from becoming a JSON object dump with ReadableCommandSummary)
+    // (So the tool entry's title does not become a JSON object dump.)
     public static string CommandText(JsonNode item)
     {
         string? direct = Str(item, "command");
@@ -578,7 +578,7 @@ public sealed partial class ThreadSession
         tool.OutputText = TruncateToolOutput(tool.OutputText + delta);
     }
 
-    // spec §4.5.2 : Detection of image/video paths from agent message deltas.
+    // Detection of image/video paths in agent message and tool output text.
     // Avoids adding the exact same file multiple times to the latest turn.
     public void DetectGeneratedMedia(string text)
     {
