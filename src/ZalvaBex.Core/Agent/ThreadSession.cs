@@ -592,9 +592,10 @@ public sealed partial class ThreadSession
         }
     }
 
+    static readonly char[] Delimiters = [' ', '\t', '\r', '\n', '`', '"', '\'', '(', ')', '[', ']', '<', '>'];
+
     // Enumerates existing file paths inside the workspace in text that end in an image/video extension.
     // Lines starting with "uploaded:" are skipped.
-    static readonly char[] Delimiters = [' ', '\t', '\r', '\n', '`', '"', '\'', '(', ')', '[', ']', '<', '>'];
     public static IEnumerable<string> ExtractMediaPaths(string text, string? workspaceRoot)
     {
         // Text with no media extension skips the line split and tokenizing entirely.
