@@ -810,10 +810,10 @@ public sealed class AppCoordinator
 
     public static JsonNode QuestionAnswersResult(IReadOnlyDictionary<string, IReadOnlyList<string>> answers)
     {
-        var object_ = new JsonObject();
+        var byQuestion = new JsonObject();
         foreach (var (id, values) in answers)
-            object_[id] = new JsonObject { ["answers"] = new JsonArray([.. values.Select(s => (JsonNode)JsonValue.Create(s))]) };
-        return new JsonObject { ["answers"] = object_ };
+            byQuestion[id] = new JsonObject { ["answers"] = new JsonArray([.. values.Select(s => (JsonNode)JsonValue.Create(s))]) };
+        return new JsonObject { ["answers"] = byQuestion };
     }
 
     public Task RespondApprovalAsync(PendingInteractiveRequest req, bool allow) => RespondAsync(req, ApprovalResult(req, allow));
