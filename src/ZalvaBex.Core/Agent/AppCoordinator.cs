@@ -1562,12 +1562,12 @@ public sealed class AppCoordinator
     {
         var threadId = session.ThreadId;
         var completed = session.Turns.Count;
-        var hasText = AutoTitlePolicy.ShouldGenerateTitle(completed,
+        var shouldGenerate = AutoTitlePolicy.ShouldGenerateTitle(completed,
             session.Turns.FirstOrDefault()?.UserText ?? "",
             session.Title,
             IsManuallyRenamed(threadId),
             _autoTitlePasses.GetValueOrDefault(threadId));
-        if (!hasText) return;
+        if (!shouldGenerate) return;
         // Any run already in progress for this thread is cancelled before the new one starts, so
         // only the newest run can apply a title.
         CancelAutoTitle(threadId);
