@@ -812,7 +812,7 @@ public sealed class AppCoordinator
     {
         var byQuestion = new JsonObject();
         foreach (var (id, values) in answers)
-            byQuestion[id] = new JsonObject { ["answers"] = new JsonArray([.. values.Select(s => (JsonNode)JsonValue.Create(s))]) };
+            byQuestion[id] = new JsonObject { ["answers"] = new JsonArray([.. values.Select(s => JsonValue.Create(s))]) };
         return new JsonObject { ["answers"] = byQuestion };
     }
 
