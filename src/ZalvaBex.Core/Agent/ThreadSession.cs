@@ -217,10 +217,10 @@ public sealed partial class ThreadSession
             return t("turn_errorRateLimited");
         }
 
-        // str.strip_tags + re.sub(r"\s+", " ").strip()
+        // HTML tags are replaced with spaces; whitespace is collapsed below.
         string stripped = raw.Contains('<') ? HtmlTag().Replace(raw, " ") : raw;
 
-        // GoHtml: Go/libdns error messages often end with a trailing excerpt.
+        // Go/libdns error messages often end with a trailing excerpt.
         // Cut off here.
         int urlIndex = stripped.IndexOf(", url: http", StringComparison.OrdinalIgnoreCase);
         // Everything from ", url: http" onward is dropped, along with the URL itself.
