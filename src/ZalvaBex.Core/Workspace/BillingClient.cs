@@ -8,7 +8,7 @@ using static ZalvaBex.Protocol.Json;
 
 namespace ZalvaBex.Workspace;
 
-/// <summary>后端计费 API 客户端。对齐 Electron `checkout/billingClient.ts`：
+/// <summary>后端计费 API 客户端：
 /// JSON 信封 {code,message,data}（code 1000 成功、1004/3003 失效，HTTP 恒 200）；
 /// 端点 profile/expenses/purchases；X-API-KEY + Bearer 同值鉴权。</summary>
 public sealed class BillingClient

@@ -1,7 +1,7 @@
 namespace ZalvaBex.Workspace;
 
 /// <summary>两个真实状态目录：Agent 状态（config/threads/logs/skills/sessions/参考文件）
-/// 与 GUI 状态（ui-state/lockfile）。对齐 Electron paths.ts：环境变量优先，
+/// 与 GUI 状态（ui-state/lockfile）。环境变量优先，
 /// 否则 ~/.zalvabex exists ⇒ 用之，否则 fallback 旧 ~/.jz-code。</summary>
 public sealed record HomePaths(string AgentHome, string GuiHome)
 {

@@ -5,7 +5,7 @@ namespace ZalvaBex.Workspace;
 
 /// <summary>附件卡图片预览所需的只读头部解析。旧版曾在构造预览卡时用
 /// `System.Drawing.Image.FromFile` 读真实宽高：Drawing 在 .NET 10 已标过时、
-/// Linux 不可用（复刻期移除依赖），且每次续讲重建附件卡都会做一次整图解码。
+/// Linux 不可用，且每次续讲重建附件卡都会做一次整图解码。
 /// 这里只读文件头几十字节（PNG / JPEG / WebP / GIF / BMP），失败统一返回
 /// null——调用方继续走原有的 1:1 正方形兜底（行为即旧 try/catch 失败分支）。</summary>
 public static class ImageHeader
