@@ -246,7 +246,7 @@ public sealed partial class AgentDaemon
         var res = await RequestAsync("config/read", new System.Text.Json.Nodes.JsonObject()).ConfigureAwait(false);
         // The config is deep-cloned so the result is detached from the response tree. An empty
         // object is returned when the response has no config.
-        return res?["config"]?.DeepClone() as System.Text.Json.Nodes.JsonNode ?? new System.Text.Json.Nodes.JsonObject();
+        return res?["config"]?.DeepClone() ?? new System.Text.Json.Nodes.JsonObject();
     }
 
     public async Task<IReadOnlyList<AppModelInfo>> ListModelsAsync()

@@ -95,7 +95,7 @@ public static partial class PathOpener
                 line = int.Parse(m.Groups["line"].Value, System.Globalization.CultureInfo.InvariantCulture);
                 column = m.Groups["col"].Success
                     ? int.Parse(m.Groups["col"].Value, System.Globalization.CultureInfo.InvariantCulture)
-                    : (int?)null;
+                    : null;
             }
             catch (OverflowException) { return null; }
             raw = m.Groups["path"].Value;

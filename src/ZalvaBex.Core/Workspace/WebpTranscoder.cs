@@ -15,7 +15,7 @@ public static class WebpTranscoder
             if (decoded is null) return null;
             SKBitmap bitmap = decoded;
             using SKBitmap? scaled = maxWidth > 0 && decoded.Width > maxWidth
-                ? (SKBitmap?)decoded.Resize(
+                ? decoded.Resize(
                         new SKImageInfo(maxWidth,
                             Math.Max(1, (int)Math.Round(decoded.Height * (double)maxWidth / decoded.Width))),
                         new SKSamplingOptions(SKCubicResampler.Mitchell))
