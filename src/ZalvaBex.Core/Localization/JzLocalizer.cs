@@ -104,15 +104,15 @@ public sealed class JzLocalizer
         lock (Cache)
         {
             if (Cache.TryGetValue(path, out var cached)) return cached;
-            var empty = new Dictionary<string, string>();
+            var catalog = new Dictionary<string, string>();
             try
             {
                 if (File.Exists(path))
-                    empty = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(path)) ?? empty;
+                    catalog = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(path)) ?? catalog;
             }
             catch (Exception e) when (e is JsonException or IOException or UnauthorizedAccessException) { }
-            Cache[path] = empty;
-            return empty;
+            Cache[path] = catalog;
+            return catalog;
         }
     }
 }
