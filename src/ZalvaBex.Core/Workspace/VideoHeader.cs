@@ -37,13 +37,13 @@ public static class VideoHeader
         // The search runs from position 0 to the stream length, so the stream must be seekable.
         var moov = Find(s, 0, s.Length, "moov");
         if (moov is null) return null;
-        (long Start, long End) M = moov.Value;
-        long p = M.Start;
+        (long Start, long End) moovBox = moov.Value;
+        long p = moovBox.Start;
         // Only direct children of moov are scanned; a trak without a usable tkhd is skipped and
         // the next trak is tried.
         for (int i = 0; i < MaxBoxesPerLevel; i++)
         {
-            var b = Next(s, p, M.End);
+            var b = Next(s, p, moovBox.End);
             if (b is null) break;
             if (b.Value.Type == "trak"
                 && Find(s, b.Value.Start, b.Value.End, "tkhd") is { } tkhd
@@ -66,8 +66,8 @@ public static class VideoHeader
         // Offsets count from the payload start, so the version byte is buf[0].
         int off = buf[0] == 1 ? 52 : 40; // matrix start; version 1 has 64-bit times and duration
         if (len < off + 44) return null; // matrix plus width and height
-        int WF = BinaryPrimitives.ReadInt32BigEndian(buf.AsSpan(off));
-        int HF = BinaryPrimitives.ReadInt32BigEndian(buf.AsSpan(off + 4));
+        int matrixA = BinaryPrimitives.ReadInt32BigEndian(buf.AsSpan(off));
+        int matrixB = BinaryPrimitives.ReadInt32BigEndian(buf.AsSpan(off + 4));
         uint dW = BinaryPrimitives.ReadUInt32BigEndian(buf.AsSpan(off + 36)) >> 16; // 16.16 fixed-point,
         uint dH = BinaryPrimitives.ReadUInt32BigEndian(buf.AsSpan(off + 40)) >> 16; //   integer part kept
 
@@ -75,7 +75,7 @@ public static class VideoHeader
         if (dW == 0 || dH == 0 || dW > 32768 || dH > 32768) return null;
 
         // Matrix a == 0 with b != 0 is a 90° rotation: report the displayed orientation.
-        return WF == 0 && HF != 0 ? ((int)dH, (int)dW) : ((int)dW, (int)dH);
+        return matrixA == 0 && matrixB != 0 ? ((int)dH, (int)dW) : ((int)dW, (int)dH);
     }
 
     /// <summary>First child of the given type in (from, to) — bounded walk of its own.</summary>
