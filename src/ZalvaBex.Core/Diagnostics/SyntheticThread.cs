@@ -48,7 +48,7 @@ public static class SyntheticThread
         }
 
         var videoPaths = new List<string>();
-        var h264Header = new byte[]
+        var mp4Header = new byte[]
         {
             // Start of an ISO-BMFF 'ftyp' box with the 'mp42' brand.
             0, 0, 0, 24, 102, 116, 121, 112, 109, 112, 52, 50,
@@ -65,7 +65,7 @@ public static class SyntheticThread
             }
             else
             {
-                File.WriteAllBytes(path, h264Header);
+                File.WriteAllBytes(path, mp4Header);
             }
             videoPaths.Add(path);
         }
