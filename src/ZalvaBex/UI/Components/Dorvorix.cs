@@ -194,7 +194,7 @@ public static class Dorvorix
         return canvas;
     }
 
-    /// <summary>`.waiting`: a quiet core inside a ring fading in and out, seamless loop.</summary>
+    /// <summary>A quiet core inside a ring fading in and out, seamless loop.</summary>
     private static FrameworkElement Beacon(JzTheme t, double size)
     {
         Ellipse core = Ui.Dot(t.StatusWarningDot, 5.5);

@@ -81,7 +81,7 @@ public sealed class JzComposerCard
 
     public FrameworkElement Root { get; }
 
-    /// <summary>Agent input card root — Agent hosts popovers/dialogs against it (C23 anchoring).</summary>
+    /// <summary>The input card itself, as an anchor for popovers and dialogs.</summary>
     public FrameworkElement AnchorForPopovers => _card;
 
     public event Action<string>? TextChanged;

@@ -21,7 +21,7 @@ public static class Ui
 {
     private const int MaxPosters = 48;
 
-    /// <summary>DISCIPLINE 1 — typography is selected by role, never ad‑hoc. Every
+    /// <summary>Typography is selected by role, never ad‑hoc. Every
     /// TextBlock is born with its size, weight, and family from the token
     /// table, plus wrapping/trimming policy and tabular figures on numeric fonts.</summary>
     public static TextBlock Text(string text, JzFont font, Brush fg, int maxLines = 1,
@@ -64,7 +64,7 @@ public static class Ui
     /// menu items) — the Control counterpart of <see cref="ApplyFont(TextBlock, JzFont)"/>.
     /// Only size/weight/family are meaningful here, so tabular differences collapse and
     /// every chrome control gets one shared application point instead of three ad‑hoc
-    /// spellings (DISCIPLINE 1).</summary>
+    /// spellings.</summary>
     public static void ApplyFont(Control c, JzFont font)
     {
         c.FontSize = font.Size;
@@ -72,7 +72,7 @@ public static class Ui
         c.FontFamily = font.Family;
     }
 
-    /// <summary>Segoe Fluent icon glyph — the ONE permitted glyph family (DISCIPLINE 2).
+    /// <summary>Segoe Fluent icon glyph — the ONE permitted glyph family.
     /// Width is optional: chrome leaves it content‑driven, the rail pins it so the
     /// column stays a fixed spine.</summary>
     public static FontIcon Icon(string glyph, JzFont font, Brush fg, double? width = null) => new()
