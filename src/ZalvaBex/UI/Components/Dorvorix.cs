@@ -42,57 +42,57 @@ public static class Dorvorix
     /// <summary>The button primitive: variant-driven visuals and a hover state via <see cref="Pressable"/>.</summary>
     public static FrameworkElement Button(JzEnv env, string? label, string? glyph, JzButtonVariant variant, Action onClick, string? tooltip = null, bool disabled = false, bool fullWidth = false)
     {
-        var Theme = env.Theme;
+        var t = env.Theme;
         bool iconOnly = variant is JzButtonVariant.Icon or JzButtonVariant.CircleIcon or JzButtonVariant.CirclePrimary;
         // Icon-only variants get a fixed square width only when the label is absent or at most two
         // characters; a longer label keeps padding and auto width.
         bool circle = iconOnly && (label is null || label.Length <= 2);
         var radius = variant switch
         {
-            JzButtonVariant.CircleIcon or JzButtonVariant.CirclePrimary => Theme.Radii.Pill,
-            JzButtonVariant.Ghost or JzButtonVariant.Icon or JzButtonVariant.DestructiveGhost => Theme.Radii.Md,
-            _ => Theme.Radii.Lg
+            JzButtonVariant.CircleIcon or JzButtonVariant.CirclePrimary => t.Radii.Pill,
+            JzButtonVariant.Ghost or JzButtonVariant.Icon or JzButtonVariant.DestructiveGhost => t.Radii.Md,
+            _ => t.Radii.Lg
         };
 
-        double height = iconOnly ? Theme.Layout.IconButtonSize : Theme.Layout.SidebarRowHeight;
+        double height = iconOnly ? t.Layout.IconButtonSize : t.Layout.SidebarRowHeight;
 
         // Icon and text are each null when their glyph or label is absent. The initial colours use
         // the non-hover state.
-        FontIcon? icon = glyph is null ? null : Ui.Icon(glyph, Theme.Type.Icon, ForegroundBrush(false));
-        TextBlock? text = string.IsNullOrEmpty(label) ? null : Ui.Text(label!, Theme.Type.UiMedium, ForegroundBrush(false));
-        var inner = Ui.H(Theme.Spacing.Sm, icon!, text!);
+        FontIcon? icon = glyph is null ? null : Ui.Icon(glyph, t.Type.Icon, ForegroundBrush(false));
+        TextBlock? text = string.IsNullOrEmpty(label) ? null : Ui.Text(label!, t.Type.UiMedium, ForegroundBrush(false));
+        var inner = Ui.H(t.Spacing.Sm, icon!, text!);
         inner.HorizontalAlignment = HorizontalAlignment.Center;
 
         var box = new Border
         {
             Child = inner, Height = height,
-            Width = circle ? Theme.Layout.IconButtonSize : double.NaN,
-            Padding = circle ? default : Ui.Pad(Theme.Spacing.Lg, 0),
+            Width = circle ? t.Layout.IconButtonSize : double.NaN,
+            Padding = circle ? default : Ui.Pad(t.Spacing.Lg, 0),
             CornerRadius = new CornerRadius(radius),
             Background = BackgroundBrush(false),
-            BorderBrush = variant == JzButtonVariant.Secondary ? Theme.BorderDefault : null,
+            BorderBrush = variant == JzButtonVariant.Secondary ? t.BorderDefault : null,
             BorderThickness = variant == JzButtonVariant.Secondary ? new Thickness(1) : new Thickness(0)
         };
         // Only radii at or above the pill token get pill treatment. With the shown switch that is
         // the circle variants, unless the theme makes Md or Lg that large.
-        if (radius >= Theme.Radii.Pill) Ui.Pill(box);
+        if (radius >= t.Radii.Pill) Ui.Pill(box);
 
         // Local functions are usable above their declaration. They capture disabled and variant,
         // so every state change recomputes from the same rules.
-        Brush ForegroundBrush(bool hover) => disabled ? Theme.ActionDisabledFg : variant switch
+        Brush ForegroundBrush(bool hover) => disabled ? t.ActionDisabledFg : variant switch
         {
-            JzButtonVariant.Primary or JzButtonVariant.CirclePrimary => Theme.ActionPrimaryFg,
-            JzButtonVariant.Secondary => Theme.FgPrimary,
-            JzButtonVariant.DestructiveGhost => hover ? Theme.StatusDanger : Theme.FgMuted,
-            _ => hover ? Theme.FgPrimary : Theme.FgMuted
+            JzButtonVariant.Primary or JzButtonVariant.CirclePrimary => t.ActionPrimaryFg,
+            JzButtonVariant.Secondary => t.FgPrimary,
+            JzButtonVariant.DestructiveGhost => hover ? t.StatusDanger : t.FgMuted,
+            _ => hover ? t.FgPrimary : t.FgMuted
         };
         Brush BackgroundBrush(bool hover) => disabled
-            ? (variant is JzButtonVariant.Primary or JzButtonVariant.CirclePrimary ? Theme.ActionDisabledBg : Theme.Transparent)
+            ? (variant is JzButtonVariant.Primary or JzButtonVariant.CirclePrimary ? t.ActionDisabledBg : t.Transparent)
             : variant switch
             {
-                JzButtonVariant.Primary or JzButtonVariant.CirclePrimary => hover ? Theme.ActionPrimaryHoverBg : Theme.ActionPrimaryBg,
-                JzButtonVariant.DestructiveGhost => hover ? Theme.StatusDangerSubtle : Theme.Transparent,
-                _ => hover ? Theme.BgHover : Theme.Transparent
+                JzButtonVariant.Primary or JzButtonVariant.CirclePrimary => hover ? t.ActionPrimaryHoverBg : t.ActionPrimaryBg,
+                JzButtonVariant.DestructiveGhost => hover ? t.StatusDangerSubtle : t.Transparent,
+                _ => hover ? t.BgHover : t.Transparent
             };
         void ApplyVisuals(Pressable _, bool hover)
         {
