@@ -31,12 +31,12 @@ public sealed class JzComposerCard
     public JzComposerCard(JzEnv env)
     {
         _env = env;
-        var d = env.Theme;
-        var toolbar = new Grid { Margin = Ui.Pad(d.Spacing.MdPlus, d.Spacing.Sm, d.Spacing.MdPlus, d.Spacing.MdPlus) };
-        var editor = Ui.PlainTextBox(d, d.Type.Prose, env.T("composer_placeholder"));
-        editor.MinHeight = d.Layout.ComposerMinHeight;
-        editor.MaxHeight = d.Layout.ComposerMaxEditorHeight;
-        editor.Margin = Ui.Pad(d.Spacing.Xxl, d.Spacing.Lg, d.Spacing.Xxl, 0);
+        var t = env.Theme;
+        var toolbar = new Grid { Margin = Ui.Pad(t.Spacing.MdPlus, t.Spacing.Sm, t.Spacing.MdPlus, t.Spacing.MdPlus) };
+        var editor = Ui.PlainTextBox(t, t.Type.Prose, env.T("composer_placeholder"));
+        editor.MinHeight = t.Layout.ComposerMinHeight;
+        editor.MaxHeight = t.Layout.ComposerMaxEditorHeight;
+        editor.Margin = Ui.Pad(t.Spacing.Xxl, t.Spacing.Lg, t.Spacing.Xxl, 0);
         editor.VerticalAlignment = VerticalAlignment.Top;
         ScrollViewer.SetVerticalScrollBarVisibility(editor, ScrollBarVisibility.Auto);
         // Enter must not send while an IME candidate is still being composed.
@@ -65,13 +65,13 @@ public sealed class JzComposerCard
         _card = new Border
         {
             Child = layout,
-            CornerRadius = new CornerRadius(d.Radii.Composer),
-            Background = d.IsDark ? d.BgSurface : d.BgCanvas,
-            BorderBrush = d.BorderDefault,
+            CornerRadius = new CornerRadius(t.Radii.Composer),
+            Background = t.IsDark ? t.BgSurface : t.BgCanvas,
+            BorderBrush = t.BorderDefault,
             BorderThickness = new Thickness(1)
         };
         // The shadow needs a Z translation to render; it is applied only in the light theme.
-        if (!d.IsDark)
+        if (!t.IsDark)
         {
             _card.Shadow = new ThemeShadow();
             _card.Translation = new System.Numerics.Vector3(0, 0, 2);
@@ -134,7 +134,7 @@ public sealed class JzComposerCard
     private void RefreshToolbar()
     {
         var env = _env;
-        var d = env.Theme;
+        var t = env.Theme;
         string key = $"{_running}|{CanSend}|{_mode}|{_models?.SelectedModel}|{_models?.SelectedEffort}" +
                      $"|{RuntimeHelpers.GetHashCode(_models?.Models!)}";
         // The key folds in every input the toolbar renders from, so per-keystroke TextChanged
@@ -156,7 +156,7 @@ public sealed class JzComposerCard
         permChip = Dorvorix.Chip(env, env.T(_mode.ShortKey()), _mode.IsHighRisk() ? "\uE7BA" : "\uEA18",
             () => PermissionMenu().ShowAt(permChip!), outlined: true, tooltip: env.T(LongKey(_mode)));
         // The permission chip shows the short label and carries the long label as its tooltip.
-        var row = Ui.Row(d.Spacing.Xs,
+        var row = Ui.Row(t.Spacing.Xs,
             [Dorvorix.Button(env, null, "\uE710", JzButtonVariant.CircleIcon, () => AttachRequested?.Invoke(), env.T("composer_attach")),
              ModelPill(), permChip],
             null,
@@ -183,7 +183,7 @@ public sealed class JzComposerCard
     private FrameworkElement? ModelPill()
     {
         var env = _env;
-        var d = env.Theme;
+        var t = env.Theme;
         var m = _models;
         if (m is null || m.Models.Count == 0) return null;
         // A selected model missing from the catalog falls back to the first entry; the empty case
@@ -201,9 +201,9 @@ public sealed class JzComposerCard
         if (m.Models.Count < 2 && efforts.Count < 2)
         {
             // Static label, no menu — single model AND a single (no-choice) effort.
-            var now = (FrameworkElement)Ui.Text(label, d.Type.CaptionMedium, d.FgMuted);
+            var now = (FrameworkElement)Ui.Text(label, t.Type.CaptionMedium, t.FgMuted);
             now.VerticalAlignment = VerticalAlignment.Center;
-            now.Margin = Ui.Pad(d.Spacing.Md, 0);
+            now.Margin = Ui.Pad(t.Spacing.Md, 0);
             return now;
         }
         // Same late-assignment pattern as the permission chip, so the flyout anchors to the chip
