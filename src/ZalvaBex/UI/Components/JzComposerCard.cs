@@ -201,10 +201,10 @@ public sealed class JzComposerCard
         if (m.Models.Count < 2 && efforts.Count < 2)
         {
             // Static label, no menu — single model AND a single (no-choice) effort.
-            var now = (FrameworkElement)Ui.Text(label, t.Type.CaptionMedium, t.FgMuted);
-            now.VerticalAlignment = VerticalAlignment.Center;
-            now.Margin = Ui.Pad(t.Spacing.Md, 0);
-            return now;
+            var staticLabel = Ui.Text(label, t.Type.CaptionMedium, t.FgMuted);
+            staticLabel.VerticalAlignment = VerticalAlignment.Center;
+            staticLabel.Margin = Ui.Pad(t.Spacing.Md, 0);
+            return staticLabel;
         }
         // Same late-assignment pattern as the permission chip, so the flyout anchors to the chip
         // itself.
