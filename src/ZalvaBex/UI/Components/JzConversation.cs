@@ -611,7 +611,7 @@ public static partial class JzConversation
                         Width = 96, Height = 96,
                         CornerRadius = new CornerRadius(t.Radii.Lg),
                         BorderBrush = t.BorderSubtle, BorderThickness = new Thickness(1),
-                        Child = new Image { Source = MediaImageCache.Get(file, 160), Stretch = Stretch.UniformToFill },
+                        Child = new Image { Source = MediaImageCache.Get(file, MediaImageCache.ThumbnailDecodeWidth), Stretch = Stretch.UniformToFill },
                     }, onClick: onOpenMedia is null ? null : () => onOpenMedia(captured));
                     thumb.Margin = new Thickness(t.Spacing.Sm, 0, 0, t.Spacing.Sm);
                     Ui.Tooltip(thumb, Path.GetFileName(file));
@@ -805,7 +805,7 @@ public static partial class JzConversation
             cardWidth = Math.Max(InlineCardMinWidth, width);
             var image = new Image
             {
-                Source = MediaImageCache.Get(mediaPath, 1040),
+                Source = MediaImageCache.Get(mediaPath, MediaImageCache.InlineDecodeWidth),
                 Width = width, Height = height,
                 Stretch = dims is null ? Stretch.Uniform : Stretch.UniformToFill,
                 HorizontalAlignment = HorizontalAlignment.Left,
