@@ -219,7 +219,7 @@ public static class Ui
     public static TextBox PlainTextBox(JzTheme t, JzFont font, string placeholder,
         string text = "", bool multiline = false)
     {
-        var baseTb = new TextBox
+        var tb = new TextBox
         {
             PlaceholderText = placeholder,
             BorderThickness = new Thickness(0),
@@ -232,7 +232,6 @@ public static class Ui
             VerticalAlignment = VerticalAlignment.Center,
             IsSpellCheckEnabled = false,
         };
-        var tb = baseTb;
         tb.Text = text;
         ApplyFont(tb, font);
         // The TextBox template paints its own Background, BorderBrush and padding from
