@@ -36,14 +36,14 @@ public sealed class JzTheme
         Transparent = MakeBrush(new TokenColor(0, 0, 0, 0));
         // In light mode the scrim derives from fgPrimary rather than bgSidebar, at 28% opacity;
         // dark uses bgSidebar at 72%.
-        var bgSidebar = TokenColor.Parse(isDark ? palette["bgSidebar"] : palette["fgPrimary"]);
-        Scrim = MakeBrush(bgSidebar.WithOpacity(isDark ? 0.72 : 0.28));
+        var scrimBase = TokenColor.Parse(isDark ? palette["bgSidebar"] : palette["fgPrimary"]);
+        Scrim = MakeBrush(scrimBase.WithOpacity(isDark ? 0.72 : 0.28));
         SidebarOverMica = MakeBrush(TokenColor.Parse(palette["bgSidebar"]).WithOpacity(0.86));
         ActionPrimaryFgSoft = MakeBrush(TokenColor.Parse(palette["actionPrimaryFg"]).WithOpacity(0.75));
         // Light mode gets a faint black shadow with alpha 0x0D, about 5%; dark has a fully
         // transparent one.
         ComposerShadow = TokenColor.Parse(isDark ? "#00000000" : "#0000000D");
-        // When the document has no ANSI palette for this mode, Ans is left as an empty dictionary
+        // When the document has no ANSI palette for this mode, Ansi is left as an empty dictionary
         // instead of null.
         Ansi = (isDark ? doc.Colors.Ansi?.Dark : doc.Colors.Ansi?.Light)?
             .ToDictionary(kv => kv.Key, kv => MakeBrush(TokenColor.Parse(kv.Value)))
