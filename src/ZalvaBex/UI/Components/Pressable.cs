@@ -52,10 +52,10 @@ public sealed class Pressable : Grid
     public bool IsHovered => _hovered;
 }
 
+/// <summary>
+/// ProtectedCursor can only be set from inside a subclass, which is why this type exists.
+/// </summary>
 public sealed class CursorGrid : Grid
 {
-    /// <summary>
-    /// ProtectedCursor can only be set from inside a subclass, which is why this type exists.
-    /// </summary>
     public CursorGrid(InputSystemCursorShape shape) => ProtectedCursor = InputSystemCursor.Create(shape);
 }
