@@ -3,8 +3,8 @@ using System.Diagnostics;
 namespace ZalvaBex.UI.Components;
 
 /// <summary>
-/// Opt-in timing for the hover-render path, so the UI log shows how long a
-/// measure round takes body by body.
+/// Opt-in timing of named render blocks, so the perf snapshot reports how long
+/// each block took in total and how often it ran.
 ///
 /// <para>Off by default and a no-op in that state, so it can stay in shipping
 /// paths. <see cref="Enabled"/> is read on every <see cref="Time"/> call.</para>
