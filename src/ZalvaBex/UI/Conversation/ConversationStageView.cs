@@ -358,9 +358,9 @@ public sealed class ConversationStageView
 
     private void RenderDetails(ThreadSession session)
     {
-        var some = _ctx.C;
+        var c = _ctx.C;
         var t = _ctx.Env.Theme;
-        if (!some.HeaderDetailsExpanded)
+        if (!c.HeaderDetailsExpanded)
         {
             _detailsHost.Child = null;
             return;
@@ -370,7 +370,7 @@ public sealed class ConversationStageView
         _detailsHost.Child = new Border
         {
             Child = Ui.Row(t.Spacing.Xl, Array.Empty<UIElement>(), cwd,
-                Ui.Text(some.AgentVersion, t.Type.Micro, t.FgMuted)),
+                Ui.Text(c.AgentVersion, t.Type.Micro, t.FgMuted)),
             Padding = Ui.Pad(t.Spacing.Xl, t.Spacing.Sm),
             Background = t.BgSurface,
         };
@@ -378,19 +378,19 @@ public sealed class ConversationStageView
 
     private void RenderBanner()
     {
-        var some = _ctx.C;
+        var c = _ctx.C;
         var env = _ctx.Env;
         var t = env.Theme;
-        var message = some.BannerMessage;
+        var message = c.BannerMessage;
         if (message is null)
         {
             _bannerHost.Child = null;
             return;
         }
-        var close = Dorvorix.Banner(env, message, some.BannerTone, env.T("common_close"), some.DismissBanner);
+        var banner = Dorvorix.Banner(env, message, c.BannerTone, env.T("common_close"), c.DismissBanner);
         _bannerHost.Child = new Border
         {
-            Child = close,
+            Child = banner,
             MaxWidth = t.Layout.ReadingColumnMaxWidth,
             Padding = Ui.Pad(t.Spacing.Section, t.Spacing.Md, t.Spacing.Section, 0),
         };
