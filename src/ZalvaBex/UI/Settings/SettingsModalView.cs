@@ -42,15 +42,15 @@ public sealed class SettingsModalView
     public SettingsModalView(ShellContext ctx)
     {
         _ctx = ctx;
-        var c = ctx.Env.Theme;
-        _card.Width = c.Layout.SettingsWidth;
-        _card.Height = c.Layout.SettingsHeight;
+        var t = ctx.Env.Theme;
+        _card.Width = t.Layout.SettingsWidth;
+        _card.Height = t.Layout.SettingsHeight;
         _card.HorizontalAlignment = HorizontalAlignment.Center;
         _card.VerticalAlignment = VerticalAlignment.Center;
-        _card.CornerRadius = new CornerRadius(c.Radii.Xl);
-        _card.BorderBrush = c.BorderDefault;
+        _card.CornerRadius = new CornerRadius(t.Radii.Xl);
+        _card.BorderBrush = t.BorderDefault;
         _card.BorderThickness = new Thickness(1);
-        _card.Background = c.BgCanvas;
+        _card.Background = t.BgCanvas;
         _card.Shadow = new ThemeShadow();
         // The Z translation lifts the card so ThemeShadow has depth to cast against. With z = 0,
         // no shadow would be drawn.
@@ -58,23 +58,23 @@ public sealed class SettingsModalView
 
         // There are three columns: the rail at a fixed width, a separator sized to its own
         // content, and the content pane taking the remaining width.
-        _card.ColumnDefinitions.Add(new() { Width = new(c.Layout.SettingsRailWidth) });
+        _card.ColumnDefinitions.Add(new() { Width = new(t.Layout.SettingsRailWidth) });
         _card.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
         _card.ColumnDefinitions.Add(new() { Width = new(1, GridUnitType.Star) });
 
-        _railHost.Background = c.BgSidebar;
+        _railHost.Background = t.BgSidebar;
         _card.Children.Add(_railHost);                                        // Column 0
-        var sep = Ui.Rule(c, c.BorderSidebar, vertical: true);
+        var sep = Ui.Rule(t, t.BorderSidebar, vertical: true);
         Grid.SetColumn(sep, 1); _card.Children.Add(sep);                       // Column 1
 
         var contentGrid = new Grid();
         // The header row is the header height plus extra spacing. The scroll area below takes all
         // the remaining height.
-        contentGrid.RowDefinitions.Add(new() { Height = new(c.Layout.HeaderHeight + c.Spacing.Xl) });
+        contentGrid.RowDefinitions.Add(new() { Height = new(t.Layout.HeaderHeight + t.Spacing.Xl) });
         contentGrid.RowDefinitions.Add(new() { Height = new(1, GridUnitType.Star) });
         contentGrid.Children.Add(_headerHost);                                 // Row 0
         _contentScroll = Ui.Scroll(new Border(), false);
-        _contentScroll.Background = c.BgCanvas;
+        _contentScroll.Background = t.BgCanvas;
         Grid.SetRow(_contentScroll, 1); contentGrid.Children.Add(_contentScroll); // Row 1
         Grid.SetColumn(contentGrid, 2); _card.Children.Add(contentGrid);       // Column 2
 
@@ -118,15 +118,15 @@ public sealed class SettingsModalView
     void RenderRail()
     {
         var c = _ctx.C; var env = _ctx.Env; var t = env.Theme;
-        var g2 = new Grid();
-        g2.RowDefinitions.Add(new() { Height = GridLength.Auto });
-        g2.RowDefinitions.Add(new() { Height = new(1, GridUnitType.Star) });
-        g2.RowDefinitions.Add(new() { Height = GridLength.Auto });
-        g2.RowDefinitions.Add(new() { Height = GridLength.Auto });
+        var rail = new Grid();
+        rail.RowDefinitions.Add(new() { Height = GridLength.Auto });
+        rail.RowDefinitions.Add(new() { Height = new(1, GridUnitType.Star) });
+        rail.RowDefinitions.Add(new() { Height = GridLength.Auto });
+        rail.RowDefinitions.Add(new() { Height = GridLength.Auto });
 
         var title = Ui.Text(env.T("settings_title"), t.Type.PageTitle, t.FgPrimary);
         title.Margin = Ui.Pad(t.Spacing.Xl, t.Spacing.Xl, t.Spacing.Xl, t.Spacing.Md);
-        g2.Children.Add(title);                                                // Row 0
+        rail.Children.Add(title);                                              // Row 0
 
         var list = new ListView { SelectionMode = ListViewSelectionMode.Single, Padding = Ui.Pad(t.Spacing.Sm, 0) };
         foreach (var (tab, glyph, key) in Sections)
@@ -152,18 +152,18 @@ public sealed class SettingsModalView
             if (list.SelectedItem is ListViewItem { Tag: SettingsTab tab } && tab != c.SettingsTab)
                 c.OpenSettings(tab);
         };
-        Grid.SetRow(list, 1); g2.Children.Add(list);                           // Row 1
+        Grid.SetRow(list, 1); rail.Children.Add(list);                         // Row 1
 
         var footerRule = Ui.Rule(t, t.BorderSidebar);
-        Grid.SetRow(footerRule, 2); g2.Children.Add(footerRule);               // Row 2
+        Grid.SetRow(footerRule, 2); rail.Children.Add(footerRule);             // Row 2
 
         var account = Dorvorix.SidebarRow(env, c.AccountDisplayName, "\uE77B",
             selected: c.SettingsTab == SettingsTab.Account,
             onSelect: () => c.OpenSettings(SettingsTab.Account));
         var foot = new Border { Child = account, Padding = Ui.Pad(t.Spacing.Md) };
-        Grid.SetRow(foot, 3); g2.Children.Add(foot);                           // Row 3
+        Grid.SetRow(foot, 3); rail.Children.Add(foot);                         // Row 3
 
-        _railHost.Child = g2;
+        _railHost.Child = rail;
     }
 
     void RenderHeader()
