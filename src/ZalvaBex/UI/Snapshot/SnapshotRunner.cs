@@ -68,8 +68,7 @@ public static class SnapshotRunner
         // path.
         if (o.Scenario == "showcase")
         {
-            var isDark = o.Dark;
-            var showcaseEnv = new JzEnv(JzTheme.For(isDark), coordinator.Localizer);
+            var showcaseEnv = new JzEnv(JzTheme.For(o.Dark), coordinator.Localizer);
             var showcase = JzComponentShowcaseView.Build(showcaseEnv,
                 showcaseEnv.Theme.Layout.WindowsCaptionTrailingClearance);
             showcase.RequestedTheme = showcaseEnv.Theme.ElementTheme;
@@ -79,8 +78,7 @@ public static class SnapshotRunner
 
         window.ResizeClient(o.Width, o.Height);
         window.Activate();
-        var dq = window.DispatcherQueue;
-        _ = CaptureAsync(window, o, dq, tmp);
+        _ = CaptureAsync(window, o, window.DispatcherQueue, tmp);
     }
 
     private static async Task CaptureAsync(MainWindow window, SnapshotOptions o,
