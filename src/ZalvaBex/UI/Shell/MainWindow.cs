@@ -31,8 +31,8 @@ public sealed class MainWindow : Window
         SnapshotMode = snapshotMode;
         Context = new ShellContext(coordinator, this);
 
-        // SnapshotMode uses PrintWindow, which captures Windows-composited
-        // backdrop materials as blank (see SnapshotCapture), so Mica is disabled
+        // SnapshotMode captures the content through RenderTargetBitmap, which does not draw
+        // backdrop materials (see SnapshotRunner), so Mica is disabled
         // there unconditionally.
         MicaEnabled = !snapshotMode && MicaController.IsSupported();
         if (MicaEnabled)
@@ -95,7 +95,7 @@ public sealed class MainWindow : Window
             (int)Math.Round(widthDip * Scale),
             (int)Math.Round(heightDip * Scale)));
 
-    /// <summary>Paper layout hides native title bar caption buttons.</summary>
+    /// <summary>Shows or hides the native title bar caption buttons.</summary>
     public void SetCaptionButtonsVisible(bool visible)
     {
         if (_closed)
@@ -256,11 +256,11 @@ public sealed class MainWindow : Window
 }
 
 /// <summary>
-/// Ambient UI context: capture-aware content helpers, the UI-thread banner
-/// marshal, modal confirmation, and the mouse-passthrough drag-region
-/// registry. The native dialog helpers live on the window (they need the
+/// Ambient UI context: the coordinator, the window and its dispatcher, an action
+/// runner that turns failures into an error banner, modal confirmation, and the caption
+/// drag-region registry. The native dialog helpers live on the window (they need the
 /// window handle for picker initialization), reached via
-/// <c>Window as MainWindow</c>.
+/// <c>Window</c>.
 /// </summary>
 public sealed class ShellContext
 {
@@ -328,6 +328,6 @@ public sealed class ShellContext
         }
     }
 
-    /// <summary>UpdateLayout-tick coalesced in MainWindow; only buttons/entries register here.</summary>
+    /// <summary>Read on a coalesced LayoutUpdated pass in MainWindow; only transparent drag strips register here.</summary>
     public List<FrameworkElement> DragRegions { get; }
 }
