@@ -38,7 +38,7 @@ public sealed partial class App : Microsoft.UI.Xaml.Application,
     public static App Current { get; private set; } = null!;
     /// <summary>The exit code.</summary>
     public static int ExitCode { get; set; }
-    /// <summary>Perform the on launched operation.</summary>
+    /// <summary>Runs the requested snapshot, or opens the main window, toasts and tray icon and bootstraps the coordinator.</summary>
     protected override void OnLaunched(LaunchActivatedEventArgs args)
     {
         if (_snapshot is not null)
@@ -91,7 +91,7 @@ public sealed partial class App : Microsoft.UI.Xaml.Application,
         _ = _window.Context.Run(() => coordinator.BootstrapAsync());
     }
 
-    /// <summary>Bring the to front.</summary>
+    /// <summary>Restores the main window if minimized and activates it.</summary>
     public void BringToFront()
     {
         _window?.DispatcherQueue.TryEnqueue(() =>
@@ -105,7 +105,7 @@ public sealed partial class App : Microsoft.UI.Xaml.Application,
         });
     }
 
-    /// <summary>Determines whether the system dark.</summary>
+    /// <summary>Whether the system background colour is dark.</summary>
     public static bool IsSystemDark(Windows.UI.ViewManagement.UISettings s)
     {
         var c = s.GetColorValue(Windows.UI.ViewManagement.UIColorType.Background);
