@@ -13,7 +13,7 @@ using Microsoft.Web.WebView2.Core;
 namespace ZalvaBex.UI.Inspector;
 
 /// <summary>
-/// Monaco (read-only) diff/file viewer hosted in a WebView2.
+/// Read-only diff/file viewer (inspector.html) hosted in a WebView2.
 ///
 /// The page and its scripts come from the shared resources folder, mapped to
 /// a virtual host; every request outside that host is blocked, and
@@ -31,7 +31,7 @@ public sealed class JzCodeDiffWebView
     // Latest requested {dark, payload}, and the one last given to the page.
     // On a slow first navigation several renders pile up; Flush sends only the
     // newest, and nothing at all if it matches what the page already has —
-    // which is what stops a periodic refresh from re-running Monaco.
+    // which is what stops a periodic refresh from re-rendering the page.
     private (bool dark, InspectorWebPayload payload)? _pending;
     private (bool dark, InspectorWebPayload payload)? _applied;
 
