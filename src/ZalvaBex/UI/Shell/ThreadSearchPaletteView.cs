@@ -130,7 +130,7 @@ public sealed class ThreadSearchPaletteView
             // Active runs show their state indicator; all other threads show the relative age,
             // taken from UpdatedAt or from CreatedAt when that is null.
             var trailing = Dorvorix.IsActiveState(c.RunStateFor(thread))
-                ? (FrameworkElement)Dorvorix.RowStateIndicator(env, c.RunStateFor(thread))
+                ? Dorvorix.RowStateIndicator(env, c.RunStateFor(thread))
                 : Text(env.Loc.RelativeTime(thread.UpdatedAt ?? thread.CreatedAt), th.Type.Micro, th.FgMuted, 1,
                     TextAlignment.Left);
 
