@@ -18,7 +18,7 @@ namespace ZalvaBex.UI.Conversation;
 /// <summary>
 /// The bottom composer, mounted in both the welcome hero and the transcript (in one or
 /// the other at a time). It owns the composer card, the skill/file attachment pills above
-/// it, and the <c>/</c> command + <c>@</c> skill/file completion card above that. State lives
+/// it, and the <c>/</c> command/skill + <c>@</c> file completion card above that. State lives
 /// in the coordinator; this view re-renders it.
 /// </summary>
 public sealed class ComposerContainer

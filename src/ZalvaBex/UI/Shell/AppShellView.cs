@@ -18,8 +18,8 @@ using Windows.System;
 namespace ZalvaBex.UI.Shell;
 
 // The workspace shell. Drives its whole surface from AppCoordinator.Changed,
-// coalesced into one Flush per dispatcher turn: the sidebar repaints on its own
-// areas (or on Threads when its session key moved), the stage on every flush,
+// coalesced into one Flush per dispatcher turn: the sidebar repaints on
+// Threads, the stage on every flush,
 // the inspector on its own areas; palette/settings overlays slot in.
 public sealed class AppShellView
 {
